@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.Diagnostics;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication

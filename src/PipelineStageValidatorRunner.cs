@@ -10,7 +10,7 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.PromotionRequirements;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Table = Privobex.BuildMaster.Data.Tables;

@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Agents;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;

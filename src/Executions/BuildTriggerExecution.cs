@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Execution.PriorityManager;
 using Privobex.BuildMaster.Execution.ResourcePools;

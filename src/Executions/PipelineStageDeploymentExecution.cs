@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Execution.PriorityManager;
 using Privobex.BuildMaster.Execution.ResourcePools;

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Extensibility.Credentials;
 using Privobex.BuildMaster.Extensibility.ManualExecutions;
 using Privobex.BuildMaster.Infrastructure;

@@ -10,7 +10,7 @@ using Privobex.Agents;
 using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Diagnostics;
 

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Diagnostics;
 

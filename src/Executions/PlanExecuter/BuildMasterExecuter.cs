@@ -11,7 +11,7 @@ using Gibraltar.Agent.Metrics;
 using Privobex.Agents;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Agents;
