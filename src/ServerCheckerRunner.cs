@@ -104,6 +104,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         [Serializable]
         private sealed class AgentUpdateLogContext : SimpleBuildMasterContext, IBuildMasterLogContext
         {
+            public AgentUpdateLogContext(int serverId)
+                : base(serverId: serverId)
+            {
+            }
+
             public int? RequirementId => null;
             public int? ProviderId => null;
             public int? ScheduleId => null;

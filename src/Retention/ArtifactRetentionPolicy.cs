@@ -42,8 +42,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
         );
 
         /// <summary>
-        /// Set only by IsReadyToRunAsync when a retention size is configured. PurgeAsync relies on
-        /// that call having run first.
+        /// Set by IsReadyToRunAsync when a retention size is configured, or by PurgeAsync when it
+        /// runs on an instance where that call has not run (as a retention policy execution does).
         /// </summary>
         private long? artifactLibrarySizeBytes;
         /// <summary>
@@ -74,6 +74,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
             long bytesToDelete = long.MaxValue;
             if (this.Policy.Retention_Size != null)
             {
+                artifactLibrarySizeBytes ??= GetArtifactLibrarySize(artifactsPath);
                 if (artifactLibrarySizeBytes == null)
                 {
                     LogSink.LogError(this, "Retention policy specifies a retention size, but the artifact library size could not be calculated.");

@@ -1,12 +1,13 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Variables;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
+using Privobex.Extensibility.RaftRepositories;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter
 {

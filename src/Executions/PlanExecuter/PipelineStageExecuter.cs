@@ -13,6 +13,7 @@ using Privobex.ExecutionEngine.Executer;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.ExecutionEngine.Parser.Tokenizer;
 using Privobex.Extensibility.Operations;
+using Privobex.Extensibility.RaftRepositories;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter
 {

@@ -1,0 +1,247 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Privobex.BuildMaster.Configuration;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Messaging;
+using Privobex.Messaging;
+using Xunit;
+
+namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
+{
+    /// <summary>
+    /// The console actions through Program.Main, the service start paths and the control channel, each over a
+    /// database file of its own. The tests share the process-wide store and console, so they run one at a time.
+    /// </summary>
+    [Collection("Hosting")]
+    public sealed class HostingTests : IDisposable
+    {
+        private static readonly object ConsoleLock = new object();
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "hosting-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly string serviceName = "TESTSVC" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public HostingTests()
+        {
+            Directory.CreateDirectory(this.folder);
+            this.OpenDatabase(new JObject
+            {
+                ["Configuration"] = new JArray(
+                    Config("Service.Name", this.serviceName),
+                    Config("Service.CrashOnDbFailure", "False"),
+                    Config("Service.PlanExecuterThrottle", "3600"),
+                    Config("Service.AgentUpdaterThrottle", "3600"),
+                    Config("Service.EventListenerThrottle", "3600"),
+                    Config("Service.PromotionRequirementVerifierThrottle", "3600"),
+                    Config("Service.RepositoryMonitorThrottle", "3600"),
+                    Config("InfrastructureSync.Frequency", "3600"),
+                    Config("Web.UserDirectoryId", "1")),
+                ["Tasks"] = new JArray(Task(1, "Admin_ConfigureBuildMaster"), Task(2, "Builds_View"), Task(3, "Builds_Create"))
+            });
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(this.folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        [Fact]
+        public void NoOrUnknownActionPrintsUsageListingTheActions()
+        {
+            foreach (var args in new[] { new string[0], new[] { "NoSuchAction" } })
+            {
+                var (code, output) = Run(args);
+                Assert.NotEqual(0, code);
+                foreach (var action in new[] { "Install", "InstallWeb", "Uninstall", "UninstallWeb", "Run", "ListReservations", "ReserveUrls", "DeleteReservations", "AllowServiceControl", "CreateLegacyArtifactLinks", "ResetAdminPassword" })
+                    Assert.Contains("  " + action + " ", output);
+                Assert.Contains("--Urls=value", output);
+            }
+        }
+
+        [Theory]
+        [InlineData(-1, "ReserveUrls", "--Urls=  ")]
+        [InlineData(-2, "ReserveUrls", "--Urls=http://+:8701/", "--User=no-such-user-here")]
+        [InlineData(-2, "ReserveUrls", "--Urls=ftp://+:8701/")]
+        [InlineData(-1, "DeleteReservations", "--Urls=")]
+        [InlineData(-2, "DeleteReservations", "--Urls=http://+:8799/")]
+        [InlineData(1, "ReserveUrls")]
+        [InlineData(-1, "AllowServiceControl", "--User=no-such-user-here")]
+        public void ConsoleActionErrorsGiveTheirExitCodes(int expected, params string[] args)
+        {
+            Assert.Equal(expected, Run(args).Code);
+        }
+
+        [Fact]
+        public void ReservedUrlsAreListedThenDeleted()
+        {
+            var urls = "http://+:8702/" + this.serviceName + "/;http://localhost:8703/" + this.serviceName + "/";
+            Assert.Equal(0, Run("ReserveUrls", "--Urls=" + urls + ";").Code);
+            Assert.Equal(-2, Run("ReserveUrls", "--Urls=" + urls.Split(';')[0], "--User=root").Code);
+
+            var listed = Run("ListReservations").Output;
+            Assert.Contains("http://+:8702/" + this.serviceName + "/ (NT AUTHORITY\\NETWORK SERVICE)", listed);
+            Assert.Contains("http://localhost:8703/" + this.serviceName + "/", listed);
+
+            Assert.Equal(0, Run("DeleteReservations", "--Urls=" + urls).Code);
+            Assert.DoesNotContain(this.serviceName, Run("ListReservations").Output);
+        }
+
+        [Fact]
+        public void InstallAndUninstallBehaveAsOnAServiceManager()
+        {
+            var (code, output) = Run("Install", "--User=svcuser");
+            Assert.Equal(0, code);
+            Assert.Contains("Service installed.", output);
+            var record = File.ReadAllText(Path.Combine(CoreConfig.BaseWorkingDirectory, "services.json"));
+            Assert.Contains(this.serviceName, record);
+            Assert.Contains("/s\"", record.Replace("\\\"", "\""));
+
+            (code, output) = Run("Install");
+            Assert.Equal(-1, code);
+            Assert.Contains("Unable to install service:", output);
+
+            (code, output) = Run("Uninstall");
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("Unable to remove service", output);
+            Assert.DoesNotContain(this.serviceName, File.ReadAllText(Path.Combine(CoreConfig.BaseWorkingDirectory, "services.json")));
+
+            (code, output) = Run("Uninstall");
+            Assert.Equal(0, code);
+            Assert.Contains("Unable to remove service:", output);
+        }
+
+        [Fact]
+        public void ResetAdminPasswordTwiceLeavesOneAdminAndTheRoleWithEveryTask()
+        {
+            Assert.Equal(0, Run("ResetAdminPassword").Code);
+            Assert.Equal(0, Run("ResetAdminPassword").Code);
+
+            var admin = Assert.Single(DB.Users_GetUser("Admin").Users);
+            Assert.Equal(20, admin.Password_Bytes.Length);
+            var role = Assert.Single(DB.Security_GetRoles(null).Roles, r => r.Role_Name == "Administer");
+            Assert.Equal("1,2,3", role.Task_Ids_Csv);
+            Assert.Equal(new[] { 1, 2, 3, 4 }, DB.UserDirectories_GetDirectories().Select(d => d.UserDirectory_Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void ServiceStartWithTheDatabaseUnreachableStartsNoRunner()
+        {
+            DataStore.Open(Path.Combine(this.folder, "missing", "db.json"));
+            var service = BuildMasterService.Instance;
+            service.Start();
+            try
+            {
+                Assert.False(service.Task.IsFaulted);
+                using (var client = ServiceMessenger.CreateClient("pipe://INEDOBMSVC-ctrl"))
+                {
+                    var status = (JArray)client.Request(new GetExecuterStatusMessage());
+                    Assert.Equal(10, status.Count);
+                    Assert.All(status, s => Assert.False((bool)s["Started"]));
+                    client.Request(new RecheckDatabaseConnectionMessage());
+                    Assert.Empty(client.Received);
+                }
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void RunnerRunsOnDemandByNameThroughTheControlChannel()
+        {
+            var service = BuildMasterService.Instance;
+            service.Start();
+            try
+            {
+                Assert.False(service.Task.IsFaulted);
+                using (var client = ServiceMessenger.CreateClient("pipe://" + this.serviceName + "-ctrl"))
+                {
+                    Assert.Null(LastStarted(client, "System Execution Cleanup"));
+                    client.Request(new RunExecuterMessage { Name = "System Execution Cleanup" });
+                    var deadline = DateTime.UtcNow.AddSeconds(20);
+                    while (LastStarted(client, "System Execution Cleanup") == null && DateTime.UtcNow < deadline)
+                        Thread.Sleep(100);
+                    Assert.NotNull(LastStarted(client, "System Execution Cleanup"));
+
+                    client.Request(new RecheckDatabaseConnectionMessage());
+                    Assert.Equal("DatabaseOkMessage", (string)Assert.Single(client.Received)["Type"]);
+                }
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void WebServerServesTheWebApplicationFolderOnTheConfiguredPrefix()
+        {
+            // The prefix comes from the test project's App.config (Shared.WebServerUrls); the folder is the web/
+            // folder copied beside the output folder.
+            var prefix = IntegratedWebServerConfig.Prefixes.Single();
+            var server = BuildMasterWebServer.Instance;
+            server.Start();
+            try
+            {
+                Assert.False(server.Task.IsFaulted, server.Task.Exception?.ToString());
+                using (var http = new HttpClient())
+                {
+                    var page = http.GetAsync(prefix.Replace("*", "localhost").Replace("+", "localhost")).Result;
+                    Assert.True(page.IsSuccessStatusCode);
+                    Assert.Contains("<html", page.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(404, (int)http.GetAsync(prefix.Replace("*", "localhost").Replace("+", "localhost") + "Web.config").Result.StatusCode);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        private static DateTime? LastStarted(ServiceMessenger client, string runner)
+        {
+            var status = (JArray)client.Request(new GetExecuterStatusMessage());
+            return status.Single(s => (string)s["Name"] == runner)["LastStarted"].ToObject<DateTime?>();
+        }
+
+        private void OpenDatabase(JObject content)
+        {
+            var path = Path.Combine(this.folder, "db.json");
+            File.WriteAllText(path, content.ToString());
+            DataStore.Open(path);
+        }
+
+        private static JObject Config(string key, string value) => new JObject { ["Key_Name"] = key, ["Value_Text"] = value };
+
+        private static JObject Task(int id, string name) => new JObject { ["Task_Id"] = id, ["Task_Name"] = name };
+
+        private static (int Code, string Output) Run(params string[] args)
+        {
+            lock (ConsoleLock)
+            {
+                var writer = new StringWriter();
+                var (oldOut, oldError) = (Console.Out, Console.Error);
+                Console.SetOut(writer);
+                Console.SetError(writer);
+                try
+                {
+                    return (Program.Main(args), writer.ToString());
+                }
+                finally
+                {
+                    Console.SetOut(oldOut);
+                    Console.SetError(oldError);
+                }
+            }
+        }
+    }
+}
