@@ -132,6 +132,33 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         }
 
         [Fact]
+        public void LegacyArtifactLinksPointAtTheStoredFiles()
+        {
+            var basePath = Path.Combine(this.folder, "artifacts");
+            Directory.CreateDirectory(Path.Combine(basePath, "A1"));
+            File.WriteAllText(Path.Combine(basePath, "A1", "setup.zip"), "zip");
+            this.OpenDatabase(new JObject
+            {
+                ["Configuration"] = new JArray(Config("Artifacts.BasePath", basePath)),
+                ["Releases"] = new JArray(new JObject { ["Release_Id"] = 1, ["Application_Id"] = 7, ["Release_Number"] = "1.0" }),
+                ["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 1, ["Build_Number"] = "3" }),
+                ["Artifacts"] = new JArray(
+                    new JObject { ["Artifact_Id"] = 1, ["Build_Id"] = 1, ["Artifact_Name"] = "Setup", ["Artifact_Path"] = "A1/setup.zip" },
+                    new JObject { ["Artifact_Id"] = 2, ["Build_Id"] = 1, ["Artifact_Name"] = "Gone", ["Artifact_Path"] = "A1/gone.zip" })
+            });
+
+            Assert.Equal(0, Run("CreateLegacyArtifactLinks").Code);
+            Assert.Equal(0, Run("CreateLegacyArtifactLinks").Code);
+
+            var links = Path.Combine(basePath, "7", "1.0", "3", "0");
+            Assert.Equal(new[] { "Setup.zip" }, Directory.GetFileSystemEntries(links).Select(Path.GetFileName));
+            Assert.Equal("zip", File.ReadAllText(Path.Combine(links, "Setup.zip")));
+
+            this.OpenDatabase(new JObject { ["Configuration"] = new JArray(Config("Artifacts.BasePath", "")) });
+            Assert.Equal(-1, Run("CreateLegacyArtifactLinks").Code);
+        }
+
+        [Fact]
         public void ServiceStartWithTheDatabaseUnreachableStartsNoRunner()
         {
             DataStore.Open(Path.Combine(this.folder, "missing", "db.json"));
