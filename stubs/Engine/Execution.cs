@@ -159,55 +159,26 @@ namespace Privobex.BuildMaster.Execution
 
 namespace Privobex.BuildMaster.Execution.PriorityManager
 {
-    /// <summary>Tracks the executions holding a run slot.</summary>
+    /// <summary>Run slots of executions. Only extension operations take slots, and none is loaded here, so a finished execution holds none.</summary>
     public sealed class ExecutionPriorityManager
     {
-        private readonly HashSet<int> running = new HashSet<int>();
-
         public static ExecutionPriorityManager Instance { get; } = new ExecutionPriorityManager();
-
-        public void ExecutionStarted(int executionId)
-        {
-            lock (this.running)
-                this.running.Add(executionId);
-        }
 
         public void ExecutionFinished(int executionId)
         {
-            lock (this.running)
-                this.running.Remove(executionId);
         }
     }
 }
 
 namespace Privobex.BuildMaster.Execution.ResourcePools
 {
-    /// <summary>Named resources an execution holds exclusively until it releases them.</summary>
+    /// <summary>Named resources an execution holds. Only extension operations acquire them, and none is loaded here, so a finished execution holds none.</summary>
     public sealed class ResourcePoolManager
     {
-        private readonly Dictionary<string, int> holders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-
         public static ResourcePoolManager Instance { get; } = new ResourcePoolManager();
-
-        /// <summary>True when the resource was free or is already held by this execution.</summary>
-        public bool TryAcquire(string resourceName, int executionId)
-        {
-            lock (this.holders)
-            {
-                if (this.holders.TryGetValue(resourceName, out var holder))
-                    return holder == executionId;
-                this.holders[resourceName] = executionId;
-                return true;
-            }
-        }
 
         public void ReleaseAllForExecution(int executionId)
         {
-            lock (this.holders)
-            {
-                foreach (var name in this.holders.Where(h => h.Value == executionId).Select(h => h.Key).ToList())
-                    this.holders.Remove(name);
-            }
         }
     }
 }
