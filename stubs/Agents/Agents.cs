@@ -25,8 +25,8 @@ namespace Privobex.Agents
 
     public class AgentConnectionException : Exception
     {
-        public AgentConnectionException(string message, AgentConnectionError reason = AgentConnectionError.ConnectionFailed, Exception inner = null)
-            : base(message, inner)
+        public AgentConnectionException(string message, AgentConnectionError reason = AgentConnectionError.ConnectionFailed)
+            : base(message)
         {
             this.Reason = reason;
         }
@@ -45,7 +45,6 @@ namespace Privobex.Agents
 
     public class AgentImpersonationException : Exception
     {
-        public AgentImpersonationException(string message) : base(message) { }
     }
 
     /// <summary>A host name and port; only host names that resolve to loopback addresses can be reached.</summary>

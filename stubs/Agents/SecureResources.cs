@@ -116,15 +116,6 @@ namespace Privobex.Extensions.Credentials
         [Persistent(Encrypted = true)]
         public SecureString Token { get; set; }
     }
-
-    public sealed class UsernamePasswordCredentials : SecureCredentials
-    {
-        [Persistent]
-        public string UserName { get; set; }
-
-        [Persistent(Encrypted = true)]
-        public SecureString Password { get; set; }
-    }
 }
 
 namespace Privobex.Extensions.SecureResources

@@ -70,10 +70,7 @@ namespace Privobex.BuildMaster.Web.ExtensionDownloader
             if (string.IsNullOrWhiteSpace(url))
                 throw new InvalidOperationException("No gallery URL is configured (Extensions.GalleryUrl).");
 
-            var updates = await HttpJson.GetAsync<AvailableUpdates>(url).ConfigureAwait(false);
-            if (!includeSoftware)
-                updates.BuildMasterVersion = null;
-            return updates;
+            return await HttpJson.GetAsync<AvailableUpdates>(url).ConfigureAwait(false);
         }
     }
 

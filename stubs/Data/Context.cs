@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Data
 
             public async Task Servers_SetAllUnknownAsync() => Write(() => Rows("Servers").ToList().ForEach(s => Set(this, s, "ServerStatus_Code", ServerStatus.Unknown)));
 
-            public async Task<IEnumerable<Servers>> Servers_GetServersAsync(bool includeInactive) => Read(() => Rows("Servers").Where(s => includeInactive || YN(s, "Active_Indicator")).As<Servers>());
+            public async Task<IEnumerable<Servers>> Servers_GetServersAsync(bool includeInactive) => Read(() => Rows("Servers").Where(s => YN(s, "Active_Indicator")).As<Servers>());
 
             public async Task Servers_UpdateServerStatusAsync(int serverId, string serverStatusCode, string agentVersion = null)
             {
@@ -411,7 +411,7 @@ namespace Privobex.BuildMaster.Data
             #endregion
 
             #region Retention policies
-            public async Task<IList<RetentionPolicies_Extended>> RetentionPolicies_GetRetentionPoliciesAsync(bool includeInactive) => Read(() => Rows("RetentionPolicies").Where(p => includeInactive || YN(p, "Active_Indicator")).Select(PolicyJ).As<RetentionPolicies_Extended>());
+            public async Task<IList<RetentionPolicies_Extended>> RetentionPolicies_GetRetentionPoliciesAsync(bool includeInactive) => Read(() => Rows("RetentionPolicies").Where(p => YN(p, "Active_Indicator")).Select(PolicyJ).As<RetentionPolicies_Extended>());
 
             public async Task<RetentionPolicies_Extended> RetentionPolicies_GetRetentionPolicyAsync(int? retentionPolicyId) => Read(() => One<RetentionPolicies_Extended>(PolicyJ(ById("RetentionPolicies", "RetentionPolicy_Id", retentionPolicyId))));
 

@@ -315,8 +315,6 @@ namespace Privobex.BuildMaster.Data
             });
         }
 
-        public static Servers Servers_GetServer(int serverId) => Read(() => One<Servers>(ById("Servers", "Server_Id", serverId)));
-
         /// <summary>The servers of a server pool (ServerGroupServers rows), active ones unless includeInactive.</summary>
         public static IEnumerable<Servers> Servers_GetServersInGroup(int serverGroupId, YNIndicator includeInactive)
         {
@@ -339,7 +337,7 @@ namespace Privobex.BuildMaster.Data
         public static IEnumerable<DatabaseChangeScripts> DatabaseChangeScripts_GetChangeScripts(int? applicationId, string releaseNumber, bool includeInactive)
         {
             return Read(() => Rows("DatabaseChangeScripts")
-                .Where(s => Match(s, "Application_Id", applicationId) && Match(s, "Release_Number", releaseNumber) && (includeInactive || s["Active_Indicator"] == null || YN(s, "Active_Indicator")))
+                .Where(s => Match(s, "Application_Id", applicationId) && Match(s, "Release_Number", releaseNumber))
                 .As<DatabaseChangeScripts>());
         }
         #endregion

@@ -161,7 +161,6 @@ namespace Privobex.Data
     [JsonConverter(typeof(YNIndicatorConverter))]
     public readonly struct YNIndicator : IEquatable<YNIndicator>
     {
-        public static readonly YNIndicator Yes = new YNIndicator(true);
         public static readonly YNIndicator No = new YNIndicator(false);
 
         private readonly bool value;

@@ -13,8 +13,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Agent_Configuration;
         public YNIndicator Active_Indicator;
         public YNIndicator LogServerErrors_Indicator;
-        public string ServerStatus_Code;
-        public string Agent_Version;
     }
 
     public sealed class ServerRoles
@@ -44,7 +42,6 @@ namespace Privobex.BuildMaster.Data.Tables
     public sealed class ApplicationGroups
     {
         public int ApplicationGroup_Id;
-        public string ApplicationGroup_Name;
         public int? Parent_ApplicationGroup_Id;
     }
 
@@ -53,7 +50,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Application_Id;
         public string Application_Name;
         public int? ApplicationGroup_Id;
-        public string ApplicationGroup_Name;
         public YNIndicator Active_Indicator;
         public string ReleaseNumber_Scheme_Name;
     }
@@ -66,10 +62,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Release_Number;
         public string Release_Name;
         public long? Release_Sequence;
-        public string ReleaseStatus_Code;
-        public string Pipeline_Name;
         public string ReleaseTemplate_Name;
-        public DateTime? CreatedOn_Date;
     }
 
     public sealed class Builds_Slim
@@ -83,7 +76,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Build_Number;
         public string BuildStatus_Code;
         public string Pipeline_Name;
-        public DateTime? CreatedOn_Date;
     }
 
     public sealed class BuildPromotions_Extended
@@ -93,7 +85,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? Release_Id;
         public int? Application_Id;
         public string Release_Number;
-        public string Build_Number;
         public string Pipeline_Name;
         public string PipelineStage_Name;
         public string PromotionStatus_Name;
@@ -107,12 +98,10 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Build_Number;
         public string PipelineStage_Name;
         public string Variables_Xml;
-        public DateTime Scheduled_Date;
     }
 
     public sealed class ReleaseDeployables
     {
-        public int Release_Id;
         public int Deployable_Id;
         public int? Referenced_Application_Id;
         public string Referenced_Release_Number;
@@ -121,13 +110,9 @@ namespace Privobex.BuildMaster.Data.Tables
     /// <summary>A variable value of an execution (Execution_Id) or a release (Release_Id).</summary>
     public sealed class VariableValues
     {
-        public int? Execution_Id;
-        public int? Release_Id;
         public string Variable_Name;
         public string ValueType_Code;
         public byte[] Variable_Value;
-        public YNIndicator Sensitive_Indicator;
-        public YNIndicator Evaluate_Indicator;
     }
 
     public class Executions_Extended
@@ -135,10 +120,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Execution_Id;
         public string ExecutionMode_Code;
         public string ExecutionRunState_Code;
-        public string ExecutionStatus_Code;
         public DateTime? CanceledOn_Date;
-        public DateTime? Start_Date;
-        public DateTime? End_Date;
     }
 
     public sealed class PipelineStageTargetExecutions_Extended : Executions_Extended
@@ -215,17 +197,14 @@ namespace Privobex.BuildMaster.Data.Tables
     public sealed class DatabaseChangeScripts
     {
         public int Script_Id;
-        public int Application_Id;
         public long Numeric_Release_Number;
         public string Script_Name;
         public string Script_Text;
         public Guid Script_Guid;
-        public YNIndicator Active_Indicator;
     }
 
     public sealed class DatabaseConnections
     {
-        public int DatabaseConnection_Id;
         public string DatabaseConnection_Configuration;
         public YNIndicator RestrictEnvironment_Indicator;
         public int? Environment_Id;
@@ -281,7 +260,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int RetentionPolicy_Id;
         public string RetentionPolicy_Name;
         public string PurgeType_Code;
-        public YNIndicator Active_Indicator;
         public DateTime CreatedOn_Date;
         public DateTime? ModifiedOn_Date;
         public int? PurgeWindow_Start_Minutes;
@@ -291,14 +269,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? PurgeIn_Environment_Id;
         public string PurgeIn_Environment_Name;
         public YNIndicator? PurgeOrphanedArtifacts_Indicator;
-        /// <summary>Only items of this application (null: every application).</summary>
-        public int? Application_Id;
-        /// <summary>Comma-separated release or build status codes that may be purged (null: any but Active).</summary>
-        public string Status_Codes;
-        /// <summary>The newest this many releases of each application (builds of each release) are kept.</summary>
-        public int? KeepLast_Count;
-        /// <summary>Only items created at least this many days ago.</summary>
-        public int? MinimumAge_Days;
 
         public string GetFriendlyName() => this.RetentionPolicy_Name ?? $"{this.PurgeType_Code} retention policy {this.RetentionPolicy_Id}";
     }
@@ -318,12 +288,10 @@ namespace Privobex.BuildMaster.Data.Tables
         public string BranchFilter_Text;
         public int? Application_Id;
         public int? ApplicationGroup_Id;
-        public DateTime? LastRun_Date;
     }
 
     public sealed class RepositoryMonitorStates
     {
-        public int RepositoryMonitor_Id;
         public int Application_Id;
         public string Branch_Name;
         public string RepositoryState_Configuration;
@@ -331,7 +299,6 @@ namespace Privobex.BuildMaster.Data.Tables
 
     public sealed class Artifacts_Extended
     {
-        public int Artifact_Id;
         public int Build_Id;
         public string Artifact_Name;
         /// <summary>Relative to the artifacts base path, e.g. A1/R2/B3/Setup.zip.</summary>
@@ -340,7 +307,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Release_Number;
         public string Build_Number;
         public int? Deployable_Id;
-        public DateTime? CreatedOn_Date;
     }
 
     public sealed class ConfigurationValues
@@ -353,38 +319,27 @@ namespace Privobex.BuildMaster.Data.Tables
     public sealed class UserDirectories
     {
         public int UserDirectory_Id;
-        public string UserDirectory_Name;
-        public string UserDirectory_Configuration;
     }
 
     public sealed class Users
     {
-        public string User_Name;
-        public string Display_Name;
-        public string Groups_Xml;
-        public string Email_Address;
-        public YNIndicator Disabled_Indicator;
         public byte[] Password_Bytes;
-        public byte[] Salt_Bytes;
     }
 
     public sealed class Roles
     {
         public int Role_Id;
         public string Role_Name;
-        public string Role_Description;
         public string Task_Ids_Csv;
     }
 
     public sealed class SecurityTasks
     {
         public int Task_Id;
-        public string Task_Name;
     }
 
     public sealed class IssueSources
     {
-        public int IssueSource_Id;
         public string IssueSource_Name;
         public int? Application_Id;
         public string IssueSource_Configuration;
@@ -406,19 +361,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public DateTime? Submitted_Date;
         public string Issue_Url;
         public DateTime? LastSync_Date;
-    }
-
-    public sealed class Privileges
-    {
-        public int Privilege_Id;
-        public int UserDirectory_Id;
-        public string Principal_Name;
-        public string PrincipalType_Code;
-        public int? Role_Id;
-        public int? Environment_Id;
-        public int? Application_Id;
-        public int? ApplicationGroup_Id;
-        public string PrivilegeType_Code;
     }
 }
 
@@ -458,12 +400,12 @@ namespace Privobex.BuildMaster.Data.Domains
 
     public static class ServerTypeCodes
     {
-        public const string Server = "S", Pool = "P";
+        public const string Server = "S";
     }
 
     public static class BuildStatus
     {
-        public const string Active = "Active", Deployed = "Deployed", Rejected = "Rejected";
+        public const string Active = "Active", Deployed = "Deployed";
     }
 
     public static class ReleaseStatus

@@ -54,8 +54,8 @@ namespace Privobex.Diagnostics
     {
         public static void Log(this ILogSink log, MessageLevel level, string message, string details = null) => log.Log(new LogMessageEventArgs(level, message, details));
         public static void LogDebug(this ILogSink log, string message, string details = null) => log.Log(MessageLevel.Debug, message, details);
-        public static void LogInformation(this ILogSink log, string message, string details = null) => log.Log(MessageLevel.Information, message, details);
-        public static void LogWarning(this ILogSink log, string message, string details = null) => log.Log(MessageLevel.Warning, message, details);
+        public static void LogInformation(this ILogSink log, string message) => log.Log(MessageLevel.Information, message);
+        public static void LogWarning(this ILogSink log, string message) => log.Log(MessageLevel.Warning, message);
         public static void LogError(this ILogSink log, string message, string details = null) => log.Log(MessageLevel.Error, message, details);
         public static void LogError(this ILogSink log, string message, Exception ex) => log.Log(MessageLevel.Error, message, ex?.ToString());
     }

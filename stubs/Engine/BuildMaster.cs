@@ -50,30 +50,9 @@ namespace Privobex.BuildMaster
     {
         public static class Builds
         {
-            private static readonly Dictionary<int, List<Action<int>>> callbacks = new Dictionary<int, List<Action<int>>>();
-
-            public static void RegisterExecutionCompletedCallback(int executionId, Action<int> callback)
-            {
-                lock (callbacks)
-                {
-                    if (!callbacks.TryGetValue(executionId, out var list))
-                        callbacks[executionId] = list = new List<Action<int>>();
-                    list.Add(callback);
-                }
-            }
-
-            /// <summary>Runs, once, the callbacks registered for the execution.</summary>
+            /// <summary>Runs the callbacks registered for the execution; nothing registers any.</summary>
             public static void RaiseExecutionCompletedCallbacks(int executionId)
             {
-                List<Action<int>> list;
-                lock (callbacks)
-                {
-                    if (!callbacks.TryGetValue(executionId, out list))
-                        return;
-                    callbacks.Remove(executionId);
-                }
-                foreach (var callback in list)
-                    callback(executionId);
             }
         }
 

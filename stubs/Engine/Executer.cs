@@ -70,7 +70,6 @@ namespace Privobex.ExecutionEngine.Executer
 
         private ScopeIdentifier(string[] names) => this.names = names;
 
-        public IReadOnlyList<string> Names => this.names;
         public string Name => this.names.LastOrDefault() ?? string.Empty;
         public ScopeIdentifier Push(string name) => new ScopeIdentifier(this.names.Concat(new[] { name ?? string.Empty }).ToArray());
         public override string ToString() => string.Join("/", this.names);

@@ -107,10 +107,10 @@ namespace Privobex.BuildMaster.Rafts
     /// </summary>
     public sealed class RaftItemSource : IDisposable
     {
-        /// <param name="includeGlobal">Whether an item missing from the application's folder is looked up in the global one.</param>
-        public RaftItemSource(bool includeGlobal) => this.IncludeGlobal = includeGlobal;
-
-        public bool IncludeGlobal { get; }
+        /// <param name="includeGlobal">Always true: an item missing from the application's folder is looked up in the global one.</param>
+        public RaftItemSource(bool includeGlobal)
+        {
+        }
 
         public Task<RaftItemLookupResult> GetItemAsync(RaftItemType type, int? applicationId, string name)
         {
@@ -118,7 +118,7 @@ namespace Privobex.BuildMaster.Rafts
             if (id == null)
                 return Task.FromResult(new RaftItemLookupResult(name, null, $"\"{name}\" is not a valid raft item name."));
 
-            var scopes = applicationId == null || !this.IncludeGlobal ? new[] { applicationId } : new[] { applicationId, null };
+            var scopes = applicationId == null ? new[] { applicationId } : new[] { applicationId, null };
             var extension = type == RaftItemType.Pipeline ? ".json" : ".otter";
             var path = scopes
                 .Select(s => RaftFolder.GetItemPath(type.ToString(), s, id.Name))

@@ -28,14 +28,6 @@ namespace Privobex.ExecutionEngine
 
     public sealed class NamedTemplate
     {
-        public NamedTemplate(string name, ScopedStatementBlock body)
-        {
-            this.Name = name;
-            this.Body = body;
-        }
-
-        public string Name { get; }
-        public ScopedStatementBlock Body { get; }
     }
 
     public sealed class AnonymousBlockStatement : Statement
@@ -156,30 +148,21 @@ namespace Privobex.ExecutionEngine
     // The statements below are read by status reporting only; the subset compiler does not produce them.
     public sealed class PredicateStatement : Statement
     {
-        public PredicateStatement(string predicate) => this.Predicate = predicate;
         public string Predicate { get; }
     }
 
     public sealed class IterationBlockStatement : Statement
     {
-        public IterationBlockStatement(string source) => this.Source = source;
         public string Source { get; }
     }
 
     public sealed class AwaitStatement : Statement
     {
-        public AwaitStatement(string token) => this.Token = token;
         public string Token { get; }
     }
 
     public sealed class ExecutionDirectiveStatement : Statement
     {
-        public ExecutionDirectiveStatement(bool exclusive, string exclusiveToken)
-        {
-            this.Exclusive = exclusive;
-            this.ExclusiveToken = exclusiveToken;
-        }
-
         public bool Exclusive { get; }
         public string ExclusiveToken { get; }
     }

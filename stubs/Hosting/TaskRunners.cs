@@ -24,7 +24,6 @@ namespace Privobex
         private readonly Dictionary<object, SubtaskEntry> subtasks = new Dictionary<object, SubtaskEntry>();
         private readonly object statusLock = new object();
         private CancellationTokenSource stopSource;
-        private CancellationTokenSource wakeSource = new CancellationTokenSource();
         private Task loop;
         private DateTime? lastStarted;
         private DateTime? lastCompleted;
@@ -44,7 +43,6 @@ namespace Privobex
         public string Category { get; }
         public virtual TimeSpan? TimedInterval => null;
         public virtual TimeSpan StartupDelay => TimeSpan.FromSeconds(30);
-        public bool IsStarted => this.loop != null;
 
         protected virtual Task InitializeAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         protected abstract Task RunAsync(CancellationToken cancellationToken, object arguments);

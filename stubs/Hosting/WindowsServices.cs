@@ -145,9 +145,7 @@ namespace Privobex.WindowsServices
     public enum ServiceControllerActionType
     {
         None,
-        Restart,
-        Reboot,
-        RunCommand
+        Restart
     }
 
     public sealed class ServiceControllerAction

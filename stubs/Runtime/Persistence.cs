@@ -53,16 +53,10 @@ namespace Privobex.Serialization
         private static byte[] encryptionKey;
 
         /// <summary>
-        /// Rijndael stores values of encrypted properties encrypted with the key (16, 24 or 32 bytes); None stores them plainly.
+        /// Rijndael stores values of encrypted properties encrypted with the key (16, 24 or 32 bytes).
         /// </summary>
         public static void SetEncryptionMode(PersistenceEncryptionMode mode, byte[] key)
         {
-            if (mode == PersistenceEncryptionMode.None)
-            {
-                encryptionKey = null;
-                return;
-            }
-
             if (mode != PersistenceEncryptionMode.Rijndael)
                 throw new ArgumentOutOfRangeException(nameof(mode));
             if (key == null || (key.Length != 16 && key.Length != 24 && key.Length != 32))
