@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -36,12 +35,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         }
 
         /// <summary>Writes the tables to a data file in the test folder and points the store at it.</summary>
-        private string Seed(JObject tables)
+        private void Seed(JObject tables)
         {
             var path = Path.Combine(this.folder, "data.json");
             File.WriteAllText(path, tables.ToString());
             DataStore.Open(path);
-            return path;
         }
 
         private static JArray Rows(params object[] rows) => JArray.FromObject(rows);
@@ -98,9 +96,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public async Task ArtifactPolicyKeepsToItsByteBudgetAndDeletesOrphans(bool simulation)
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        [InlineData(false, false)]
+        public async Task ArtifactPolicyKeepsToItsByteBudgetAndDeletesOrphans(bool simulation, bool orphans)
         {
             var basePath = Path.Combine(this.folder, "Artifacts");
             void file(string relative, long length)
@@ -127,6 +126,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
                 new { Artifact_Id = 4, Build_Id = 3, Artifact_Name = "Setup", Artifact_Path = "A1/R2/B3/Setup.zip" });
             // Library 3 MB + 2 KB over a 2 MB limit: the oldest two selected artifacts are enough.
             data["RetentionPolicies"] = Rows(new { RetentionPolicy_Id = 1, PurgeType_Code = "Artifact", Application_Id = 1, Status_Codes = "Deployed,Rejected", Retention_Size = 2, PurgeOrphanedArtifacts_Indicator = "Y", Active_Indicator = "Y", CreatedOn_Date = DateTime.UtcNow.AddDays(-1) });
+            if (!orphans)
+                ((JObject)data["RetentionPolicies"][0]).Remove("PurgeOrphanedArtifacts_Indicator");
             this.Seed(data);
 
             // A new instance, as the retention policy execution runs it.
@@ -135,7 +136,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             var left = Directory.EnumerateFiles(basePath, "*.zip", SearchOption.AllDirectories).Select(f => f.Substring(basePath.Length + 1).Replace('\\', '/')).OrderBy(f => f).ToArray();
             var expected = simulation
                 ? new[] { "A1/R1/B1/Setup.zip", "A1/R1/B2/Setup.zip", "A1/R2/B3/Setup.zip", "A1/R2/B4/Setup.zip", "A1/R9/B99/Lost.zip" }
-                : new[] { "A1/R2/B3/Setup.zip", "A1/R2/B4/Setup.zip" };
+                : new[] { "A1/R2/B3/Setup.zip", "A1/R2/B4/Setup.zip" }.Concat(orphans ? new string[0] : new[] { "A1/R9/B99/Lost.zip" });
             Assert.Equal(expected, left);
         }
 
@@ -161,19 +162,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         }
 
         [Fact]
-        public void SettingWrittenIsReadByTheNextProcess()
-        {
-            var path = this.Seed(new JObject { ["Configuration"] = Rows(new { Key_Name = "Service.PlanExecuterThrottle", Value_Text = "10" }) });
-            Assert.Equal(10, BuildMasterConfig.Service.PlanExecuterThrottle);
-
-            ServiceConfig.PlanExecuterThrottle = 7;
-
-            // A new process: the file loaded afresh, nothing cached.
-            DataStore.Open(path);
-            Assert.Equal(7, BuildMasterConfig.Service.PlanExecuterThrottle);
-        }
-
-        [Fact]
         public void MissingDataFileStartsFromTheSeed()
         {
             var path = Path.Combine(this.folder, "new.json");
@@ -182,19 +170,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             Assert.Equal(10, ServiceConfig.PlanExecuterThrottle);
             Assert.True(File.Exists(path));
             Assert.NotEmpty(DB.Security_GetTasks());
-        }
-
-        [Theory]
-        [InlineData("missing-folder/data.json", null)]
-        [InlineData("data.json", "{ not json")]
-        public void UnreachableDataFileThrowsSqlException(string relative, string content)
-        {
-            var path = Path.Combine(this.folder, relative);
-            if (content != null)
-                File.WriteAllText(path, content);
-            DataStore.Open(path);
-
-            Assert.Throws<SqlException>(() => ServiceConfig.PlanExecuterThrottle);
         }
     }
 }

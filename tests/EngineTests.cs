@@ -43,12 +43,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         {
             this.Seed(this.Tables(BuildRow()));
             this.WritePipeline(Target("Integration", "Deploy"));
-            this.WritePlan("Deploy", "Log-Information \"Deploying release $ReleaseNumber\";", "# comment", "Log-Information \"done\";");
+            this.WritePlan("Deploy", "Log-Information \"Deploying release $ReleaseNumber.\";", "# comment", "Log-Information \"done in C:\\work `\"x`\"\";");
 
             await RunAsync(1);
 
             Assert.Equal(ExecStatus.Normal, Status(1));
-            Assert.Equal(new[] { "Deploying release 1.0", "done" }, Entries(1, Information));
+            Assert.Equal(new[] { "Deploying release 1.0.", "done in C:\\work \"x\"" }, Entries(1, Information));
         }
 
         [Theory]

@@ -70,6 +70,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [InlineData(-1, "ReserveUrls", "--Urls=  ")]
         [InlineData(-2, "ReserveUrls", "--Urls=http://+:8701/", "--User=no-such-user-here")]
         [InlineData(-2, "ReserveUrls", "--Urls=ftp://+:8701/")]
+        [InlineData(-2, "ReserveUrls", "--Urls=http://+:8701")]
         [InlineData(-1, "DeleteReservations", "--Urls=")]
         [InlineData(-2, "DeleteReservations", "--Urls=http://+:8799/")]
         [InlineData(1, "ReserveUrls")]
@@ -161,13 +162,15 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [Fact]
         public void ServiceStartWithTheDatabaseUnreachableStartsNoRunner()
         {
-            DataStore.Open(Path.Combine(this.folder, "missing", "db.json"));
+            // The database goes away after the name is read (and kept), so the control channel's port is this test's own.
+            Assert.Equal(this.serviceName, BuildMasterService.GetServiceName());
+            Directory.Delete(this.folder, true);
             var service = BuildMasterService.Instance;
             service.Start();
             try
             {
                 Assert.False(service.Task.IsFaulted);
-                using (var client = ServiceMessenger.CreateClient("pipe://INEDOBMSVC-ctrl"))
+                using (var client = ServiceMessenger.CreateClient("pipe://" + this.serviceName + "-ctrl"))
                 {
                     var status = (JArray)client.Request(new GetExecuterStatusMessage());
                     Assert.Equal(10, status.Count);

@@ -268,7 +268,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public long? Retention_Size;
         public int? PurgeIn_Environment_Id;
         public string PurgeIn_Environment_Name;
-        public YNIndicator? PurgeOrphanedArtifacts_Indicator;
+        public YNIndicator? PurgeOrphanedArtifacts_Indicator = YNIndicator.No;
 
         public string GetFriendlyName() => this.RetentionPolicy_Name ?? $"{this.PurgeType_Code} retention policy {this.RetentionPolicy_Id}";
     }

@@ -90,7 +90,7 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
             return this.text.Substring(start, this.Position - start);
         }
 
-        /// <summary>A double-quoted string with backslash escapes, or bare text up to one of the stop characters.</summary>
+        /// <summary>A double-quoted string (a backtick escapes the next character and stays for the expression), or bare text up to one of the stop characters.</summary>
         public string ReadValue(string stopCharacters)
         {
             this.SkipWhitespace();
@@ -105,9 +105,9 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
                     char c = this.text[this.Position++];
                     if (c == '"')
                         return buffer.ToString();
-                    if (c == '\\' && !this.AtEnd)
-                        c = this.text[this.Position++];
                     buffer.Append(c);
+                    if (c == '`' && !this.AtEnd)
+                        buffer.Append(this.text[this.Position++]);
                 }
             }
 

@@ -191,7 +191,7 @@ namespace Privobex.ExecutionEngine.Variables
             return await context.TryGetVariableValueAsync(name).ConfigureAwait(false) ?? throw new VariableEvaluationException($"Could not resolve variable {name}.");
         }
 
-        private static bool IsNameChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '-' || c == '.';
+        private static bool IsNameChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '-';
 
         private static string Escape(string text)
         {

@@ -123,23 +123,23 @@ namespace Privobex.BuildMaster.Diagnostics
 
 namespace Privobex.BuildMaster
 {
-    /// <summary>Start-up of the extension SDK's settings; the stand-in keeps only whether it ran.</summary>
+    /// <summary>Start-up of the extension SDK's settings; the stand-in has nothing to set up.</summary>
     public static class BuildMasterSdkConfig
     {
-        public static bool Initialized { get; private set; }
-
-        public static void Initialize() => Initialized = true;
+        public static void Initialize()
+        {
+        }
     }
 }
 
 namespace Privobex.BuildMaster.PlanExecuter
 {
-    /// <summary>Start-up of the plan validator; the stand-in keeps only whether it ran.</summary>
+    /// <summary>Start-up of the plan validator; the stand-in has nothing to set up.</summary>
     public static class GlobalBuildMasterPlanValidator
     {
-        public static bool Initialized { get; private set; }
-
-        public static void Initialize() => Initialized = true;
+        public static void Initialize()
+        {
+        }
     }
 }
 

@@ -67,7 +67,7 @@ namespace Privobex.ConsoleUtilities
             if (missing.Count > 0)
                 return this.Fail(error, "Missing required argument(s) for " + action.Name + ": " + string.Join(", ", missing), actions, globals);
 
-            this.values = defined.ToDictionary(d => d.Name, d => new ConsoleArgumentValue(d.Name, given.TryGetValue(d.Name, out var v) ? v : d.DefaultValue, given.ContainsKey(d.Name)), StringComparer.OrdinalIgnoreCase);
+            this.values = defined.ToDictionary(d => d.Name, d => new ConsoleArgumentValue(given.TryGetValue(d.Name, out var v) ? v : d.DefaultValue), StringComparer.OrdinalIgnoreCase);
             return action.Handler();
         }
 
@@ -141,15 +141,8 @@ namespace Privobex.ConsoleUtilities
 
     public sealed class ConsoleArgumentValue
     {
-        internal ConsoleArgumentValue(string name, string value, bool isSpecified)
-        {
-            this.Name = name;
-            this.Value = value;
-            this.IsSpecified = isSpecified;
-        }
+        internal ConsoleArgumentValue(string value) => this.Value = value;
 
-        public string Name { get; }
         public string Value { get; }
-        public bool IsSpecified { get; }
     }
 }

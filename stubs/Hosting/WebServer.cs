@@ -168,7 +168,7 @@ namespace Privobex.Web.Server
                 var rest = text.Substring(schemeEnd + 3);
                 var slash = rest.IndexOf('/');
                 var authority = slash < 0 ? rest : rest.Substring(0, slash);
-                var path = slash < 0 ? "/" : rest.Substring(slash);
+                var path = slash < 0 ? "" : rest.Substring(slash);
                 if (!path.EndsWith("/"))
                 {
                     if (requireTrailingSlash)
