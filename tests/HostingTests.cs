@@ -6,8 +6,11 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.UserDirectories;
+using Privobex.BuildMaster.Web.Security.UserDirectories;
 using Privobex.BuildMaster.Messaging;
 using Privobex.Messaging;
+using Privobex.Serialization;
 using Xunit;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
@@ -122,6 +125,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [Fact]
         public void ResetAdminPasswordTwiceLeavesOneAdminAndTheRoleWithEveryTask()
         {
+            // A stored directory of the right type keeps its settings; one of another type is replaced.
+            DB.UserDirectories_CreateOrUpdateDirectory("Corporate", new LdapDirectory().SerializeToPersistedObjectXml(), 2);
+            DB.UserDirectories_CreateOrUpdateDirectory("Old", new BuiltInDirectory().SerializeToPersistedObjectXml(), 3);
+
             Assert.Equal(0, Run("ResetAdminPassword").Code);
             Assert.Equal(0, Run("ResetAdminPassword").Code);
 
@@ -129,7 +136,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             Assert.Equal(20, admin.Password_Bytes.Length);
             var role = Assert.Single(DB.Security_GetRoles(null).Roles, r => r.Role_Name == "Administer");
             Assert.Equal("1,2,3", role.Task_Ids_Csv);
-            Assert.Equal(new[] { 1, 2, 3, 4 }, DB.UserDirectories_GetDirectories().Select(d => d.UserDirectory_Id).OrderBy(i => i));
+            var directories = DB.Read(() => DB.Rows("UserDirectories").OrderBy(r => (int)r["UserDirectory_Id"]).Select(r => (string)r["UserDirectory_Name"]).ToList());
+            Assert.Equal(new[] { "Built-In", "Corporate", "Active Directory (Multi-Domain)", "Active Directory (New)" }, directories);
         }
 
         [Fact]

@@ -9,6 +9,8 @@ using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Data;
 using Privobex.Diagnostics;
+using Privobex.Extensibility.UserDirectories;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Data
 {
@@ -178,7 +180,25 @@ namespace Privobex.BuildMaster.Data
         #endregion
 
         #region Settings and security
-        public static IEnumerable<UserDirectories> UserDirectories_GetDirectories() => Read(() => Rows("UserDirectories").As<UserDirectories>());
+        /// <summary>
+        /// The stored directories as directory objects carrying their ids, so a caller can compare a stored directory's type
+        /// with the one it wants. A row whose type is not loaded in this process is left out.
+        /// </summary>
+        public static IEnumerable<UserDirectory> UserDirectories_GetDirectories() => Read(() => Rows("UserDirectories").Select(row =>
+        {
+            UserDirectory directory;
+            try
+            {
+                directory = ((string)row["UserDirectory_Configuration"]).DeserializeFromPersistedObjectXml() as UserDirectory;
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+            if (directory != null)
+                directory.UserDirectory_Id = (int)row["UserDirectory_Id"];
+            return directory;
+        }).Where(d => d != null).ToList());
 
         public static void UserDirectories_CreateOrUpdateDirectory(string name, string configurationXml, int userDirectoryId)
         {

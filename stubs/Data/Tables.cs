@@ -316,11 +316,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Value_Text;
     }
 
-    public sealed class UserDirectories
-    {
-        public int UserDirectory_Id;
-    }
-
     public sealed class Users
     {
         public byte[] Password_Bytes;

@@ -148,6 +148,8 @@ namespace Privobex.Extensibility.UserDirectories
     /// <summary>A source of users and groups; stored as persisted-object XML in the user directories table.</summary>
     public abstract class UserDirectory
     {
+        /// <summary>The id of the stored row the directory was read from (not persisted).</summary>
+        public int UserDirectory_Id { get; set; }
     }
 }
 
