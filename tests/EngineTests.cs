@@ -138,6 +138,37 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             Assert.Contains("got a$b", Entries(1, Warning));
         }
 
+        /// <summary>A successful run of the last stage completes the promotion and applies the pipeline's release options.</summary>
+        [Fact]
+        public async Task PipelineStage_LastStageCompletesThePromotionAndHandlesTheReleases()
+        {
+            this.Seed(new JObject
+            {
+                ["Applications"] = new JArray(new JObject { ["Application_Id"] = this.appId, ["Application_Name"] = "App" }),
+                ["Releases"] = new JArray(
+                    new JObject { ["Release_Id"] = 1, ["Application_Id"] = this.appId, ["Release_Number"] = "1.0.0", ["Release_Sequence"] = 1, ["ReleaseStatus_Code"] = "Active", ["Pipeline_Name"] = "Main" },
+                    new JObject { ["Release_Id"] = 2, ["Application_Id"] = this.appId, ["Release_Number"] = "1.1.0", ["Release_Sequence"] = 2, ["ReleaseStatus_Code"] = "Active", ["Pipeline_Name"] = "Main" }),
+                ["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 2, ["Build_Number"] = "1", ["BuildStatus_Code"] = "Active", ["Pipeline_Name"] = "Main" }),
+                ["BuildPromotions"] = new JArray(new JObject { ["Promotion_Id"] = 1, ["Build_Id"] = 1, ["Pipeline_Name"] = "Main", ["PipelineStage_Name"] = "Production", ["PromotionStatus_Name"] = "Pending" }),
+                ["Executions"] = new JArray(new JObject { ["Execution_Id"] = 1, ["ExecutionMode_Code"] = "P", ["ExecutionRunState_Code"] = "P", ["Application_Id"] = this.appId, ["Promotion_Id"] = 1, ["Pipeline_Name"] = "Main", ["PipelineStage_Name"] = "Production" })
+            });
+            var pipeline = new JObject
+            {
+                ["Stages"] = new JArray(new JObject { ["Name"] = "Integration", ["Targets"] = new JArray() }, new JObject { ["Name"] = "Production", ["Targets"] = new JArray() }),
+                ["PostDeploymentOptions"] = new JObject { ["DeployRelease"] = true, ["CancelReleases"] = true, ["CreateRelease"] = true }
+            };
+            this.WriteRaft("Pipeline", "Main.json", pipeline.ToString());
+
+            // A completed promotion wakes the stage validator and the promotion dispatcher through the service's manager;
+            // this one has no runners, so the wake-ups are only logged.
+            await WithManagerAsync(new TaskRunnerManager(), () => RunAsync(1));
+
+            Assert.Equal(ExecStatus.Normal, Status(1));
+            Assert.Equal("Completed", (string)DB.Read(() => DB.Rows("BuildPromotions").Single()["PromotionStatus_Name"]));
+            var releases = DB.Read(() => DB.Rows("Releases").Select(r => (string)r["Release_Number"] + ":" + (string)r["ReleaseStatus_Code"]).ToList());
+            Assert.Equal(new[] { "1.0.0:Canceled", "1.1.0:Deployed", "1.1.1:Active" }, releases);
+        }
+
         /// <summary>The dispatcher begins each pending execution, creates it by kind, runs it and completes it with log entries.</summary>
         [Fact]
         public async Task Dispatcher_RunsPendingExecutionsOfEachKind()
@@ -158,23 +189,16 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             this.WritePipeline(Target("Integration", "Deploy"));
             this.WritePlan("Deploy", "Log-Information \"planned\";");
 
-            var dispatcher = new ExecutionDispatcherRunner();
-            var manager = new TaskRunnerManager(dispatcher);
-            var managerProperty = typeof(WebUtil).GetProperty("ExecuterManager", BindingFlags.NonPublic | BindingFlags.Static);
-            managerProperty.SetValue(null, manager);
+            var manager = new TaskRunnerManager(new ExecutionDispatcherRunner());
             var ids = Enumerable.Range(1, 7).ToArray();
-            try
+            await WithManagerAsync(manager, async () =>
             {
                 await ExtensionsManagerReady();
                 await manager.RunOnceAsync("Execution Dispatcher", null);
 
                 for (int i = 0; i < 200 && ids.Any(id => RunState(id) != "C"); i++)
                     await Task.Delay(100);
-            }
-            finally
-            {
-                managerProperty.SetValue(null, null);
-            }
+            });
 
             Assert.All(ids, id => Assert.Equal("C", RunState(id)));
             Assert.All(ids, id => Assert.NotEmpty(Entries(id)));
@@ -184,6 +208,21 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             Assert.Contains("Unable to resolve operation \"BuildMaster::Deploy-Target\". A BuildMaster extension may be missing.", Entries(5, Error));
             Assert.Equal(ExecStatus.Error, Status(5));
             Assert.Contains("Execution does not have a target server.", Entries(6, Error));
+        }
+
+        /// <summary>Runs with the manager as the service's own (what WebUtil wakes runners through), then without one.</summary>
+        private static async Task WithManagerAsync(TaskRunnerManager manager, Func<Task> run)
+        {
+            var managerProperty = typeof(WebUtil).GetProperty("ExecuterManager", BindingFlags.NonPublic | BindingFlags.Static);
+            managerProperty.SetValue(null, manager);
+            try
+            {
+                await run();
+            }
+            finally
+            {
+                managerProperty.SetValue(null, null);
+            }
         }
 
         private static Task ExtensionsManagerReady() => ExtensionsManager.WaitForInitializationAsync();
