@@ -59,21 +59,11 @@ namespace Privobex.WindowsServices
         {
             lock (this.sync)
             {
-                if (this.running)
-                {
-                    this.running = false;
-                    try
-                    {
-                        this.OnStop();
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Error("Error stopping " + this.FriendlyName + ": " + ex.Message, ex);
-                        this.completion.TrySetException(ex);
-                        return;
-                    }
-                }
-                this.completion.TrySetResult(null);
+                var error = this.StopCore();
+                if (error != null)
+                    this.completion.TrySetException(error);
+                else
+                    this.completion.TrySetResult(null);
             }
         }
 
@@ -83,19 +73,27 @@ namespace Privobex.WindowsServices
             lock (this.sync)
             {
                 Logger.Information("Restarting " + this.FriendlyName + "...");
-                if (this.running)
-                {
-                    this.running = false;
-                    try
-                    {
-                        this.OnStop();
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Error("Error stopping " + this.FriendlyName + ": " + ex.Message, ex);
-                    }
-                }
+                this.StopCore();
                 this.StartCore();
+            }
+        }
+
+        /// <summary>Calls OnStop when the service is running; returns what it threw, after logging it.</summary>
+        private Exception StopCore()
+        {
+            if (!this.running)
+                return null;
+
+            this.running = false;
+            try
+            {
+                this.OnStop();
+                return null;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Error stopping " + this.FriendlyName + ": " + ex.Message, ex);
+                return ex;
             }
         }
 
