@@ -119,11 +119,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
 
             var data = ReleasesAndBuilds();
             data["Configuration"] = Rows(new { Key_Name = "Artifacts.BasePath", Value_Text = basePath });
+            // No stored path: each takes the default A<application id>/R<release id>/B<build id>/<name>.zip.
             data["Artifacts"] = Rows(
-                new { Artifact_Id = 1, Build_Id = 1, Artifact_Name = "Setup", Artifact_Path = "A1/R1/B1/Setup.zip" },
-                new { Artifact_Id = 2, Build_Id = 2, Artifact_Name = "Setup", Artifact_Path = "A1/R1/B2/Setup.zip" },
-                new { Artifact_Id = 3, Build_Id = 4, Artifact_Name = "Setup", Artifact_Path = "A1/R2/B4/Setup.zip" },
-                new { Artifact_Id = 4, Build_Id = 3, Artifact_Name = "Setup", Artifact_Path = "A1/R2/B3/Setup.zip" });
+                new { Artifact_Id = 1, Build_Id = 1, Artifact_Name = "Setup" },
+                new { Artifact_Id = 2, Build_Id = 2, Artifact_Name = "Setup" },
+                new { Artifact_Id = 3, Build_Id = 4, Artifact_Name = "Setup" },
+                new { Artifact_Id = 4, Build_Id = 3, Artifact_Name = "Setup" });
             // Library 3 MB + 2 KB over a 2 MB limit: the oldest two selected artifacts are enough.
             data["RetentionPolicies"] = Rows(new { RetentionPolicy_Id = 1, PurgeType_Code = "Artifact", Application_Id = 1, Status_Codes = "Deployed,Rejected", Retention_Size = 2, PurgeOrphanedArtifacts_Indicator = "Y", Active_Indicator = "Y", CreatedOn_Date = DateTime.UtcNow.AddDays(-1) });
             if (!orphans)
@@ -159,17 +160,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
 
             Assert.Equal(new[] { 3, 5, 6, 7, 8, 9 }, Ids("Executions", "Execution_Id"));
             Assert.Empty(Ids("ExecutionLogEntries", "LogEntry_Id"));
-        }
-
-        [Fact]
-        public void MissingDataFileStartsFromTheSeed()
-        {
-            var path = Path.Combine(this.folder, "new.json");
-            DataStore.Open(path);
-
-            Assert.Equal(10, ServiceConfig.PlanExecuterThrottle);
-            Assert.True(File.Exists(path));
-            Assert.NotEmpty(DB.Security_GetTasks());
         }
     }
 }

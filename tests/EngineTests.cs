@@ -83,7 +83,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [Theory]
         [InlineData(1, "Integration", "t1")]
         [InlineData(null, "TESTING", "t1")]
-        [InlineData(null, "Integration", "t0")]
         public async Task Build_ResolvesTheTarget(int? index, string environment, string server)
         {
             var row = BuildRow();

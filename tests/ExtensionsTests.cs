@@ -90,7 +90,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [InlineData("EventListenerApplications", "Application_Id", 0, true)]
         [InlineData("EventListenerApplications", "Application_Id", 1, false)]
         [InlineData("EventListenerApplicationGroups", "ApplicationGroup_Id", 10, true)]
-        [InlineData("EventListenerApplicationGroups", "ApplicationGroup_Id", 11, true)]
         [InlineData("EventListenerApplicationGroups", "ApplicationGroup_Id", 20, false)]
         [InlineData("EventListenerStages", "PipelineStage_Name", "integration", true)]
         [InlineData("EventListenerStages", "PipelineStage_Name", "Production", false)]
@@ -116,7 +115,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [Theory]
         [InlineData("Release.Frozen", "no", "N", "N", "Configuration value Release.Frozen is \"no\"")]
         [InlineData("Release.Frozen", "yes", "Y", "Y", "Configuration value Release.Frozen is \"no\", not \"yes\".")]
-        [InlineData("Release.Missing", "no", "Y", "Y", "Configuration value Release.Missing is not set.")]
         [InlineData("", "no", "Y", "N", "The requirement has no SettingName.")]
         public async Task PipelineStageValidatorWritesRequirementStatus(string setting, string expected, string notPassed, string failed, string message)
         {

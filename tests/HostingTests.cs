@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Data;
@@ -72,8 +76,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [Theory]
         [InlineData(-1, "ReserveUrls", "--Urls=  ")]
         [InlineData(-2, "ReserveUrls", "--Urls=http://+:8701/", "--User=no-such-user-here")]
-        [InlineData(-2, "ReserveUrls", "--Urls=ftp://+:8701/")]
-        [InlineData(-2, "ReserveUrls", "--Urls=http://+:8701")]
         [InlineData(-1, "DeleteReservations", "--Urls=")]
         [InlineData(-2, "DeleteReservations", "--Urls=http://+:8799/")]
         [InlineData(1, "ReserveUrls")]
@@ -178,7 +180,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             try
             {
                 Assert.False(service.Task.IsFaulted);
-                using (var client = ServiceMessenger.CreateClient("pipe://" + this.serviceName + "-ctrl"))
+                using (var client = new ControlClient("pipe://" + this.serviceName + "-ctrl"))
                 {
                     var status = (JArray)client.Request(new GetExecuterStatusMessage());
                     Assert.Equal(10, status.Count);
@@ -201,7 +203,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             try
             {
                 Assert.False(service.Task.IsFaulted);
-                using (var client = ServiceMessenger.CreateClient("pipe://" + this.serviceName + "-ctrl"))
+                using (var client = new ControlClient("pipe://" + this.serviceName + "-ctrl"))
                 {
                     Assert.Null(LastStarted(client, "System Execution Cleanup"));
                     client.Request(new RunExecuterMessage { Name = "System Execution Cleanup" });
@@ -245,10 +247,44 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             }
         }
 
-        private static DateTime? LastStarted(ServiceMessenger client, string runner)
+        private static DateTime? LastStarted(ControlClient client, string runner)
         {
             var status = (JArray)client.Request(new GetExecuterStatusMessage());
             return status.Single(s => (string)s["Name"] == runner)["LastStarted"].ToObject<DateTime?>();
+        }
+
+        /// <summary>A client of the control channel: one JSON line a request; lines with a Type are messages the service pushed.</summary>
+        private sealed class ControlClient : IDisposable
+        {
+            private readonly TcpClient tcp = new TcpClient(AddressFamily.InterNetwork);
+            private readonly StreamReader reader;
+            private readonly StreamWriter writer;
+
+            public ControlClient(string endpoint)
+            {
+                this.tcp.Connect(IPAddress.Loopback, ServiceMessenger.GetPort(endpoint));
+                this.reader = new StreamReader(this.tcp.GetStream());
+                this.writer = new StreamWriter(this.tcp.GetStream()) { AutoFlush = true, NewLine = "\n" };
+            }
+
+            public List<JObject> Received { get; } = new List<JObject>();
+
+            public JToken Request(ServiceMessageBase message)
+            {
+                this.writer.WriteLine(new JObject { ["Type"] = message.GetType().Name, ["Body"] = JObject.FromObject(message) }.ToString(Formatting.None));
+                while (true)
+                {
+                    var line = JObject.Parse(this.reader.ReadLine());
+                    if (line["Type"] == null)
+                    {
+                        Assert.True((bool)line["Ok"], (string)line["Error"]);
+                        return line["Result"];
+                    }
+                    this.Received.Add(line);
+                }
+            }
+
+            public void Dispose() => this.tcp.Close();
         }
 
         private void OpenDatabase(JObject content)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Privobex.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
@@ -40,16 +39,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Issues
                 {
                     var release = await db.Releases_GetReleaseSlimByIdAsync(this.ReleaseId)
                         ?? throw new InvalidOperationException($"Release {this.ReleaseId} does not exist.");
-                    if (this.ApplicationId != null && this.ApplicationId != release.Application_Id)
-                        throw new InvalidOperationException($"Release {this.ReleaseId} does not belong to application {this.ApplicationId}.");
                     releases = new List<Releases_Slim> { release };
                 }
                 else
                 {
-                    int? applicationId = this.ApplicationId ?? row.Application_Id;
-                    if (applicationId != null && ApplicationCache.GetApplication(applicationId.Value) == null)
-                        throw new ApplicationNotFoundException(applicationId);
-                    releases = (await db.Releases_GetReleasesSlimAsync(applicationId, ReleaseStatus.Active)).ToList();
+                    releases = (await db.Releases_GetReleasesSlimAsync(this.ApplicationId ?? row.Application_Id, ReleaseStatus.Active)).ToList();
                 }
 
                 foreach (var release in releases)

@@ -304,6 +304,7 @@ namespace Privobex.BuildMaster.Data.Tables
         /// <summary>Relative to the artifacts base path, e.g. A1/R2/B3/Setup.zip.</summary>
         public string Artifact_Path;
         public int Application_Id;
+        public int Release_Id;
         public string Release_Number;
         public string Build_Number;
         public int? Deployable_Id;

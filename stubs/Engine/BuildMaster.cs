@@ -232,7 +232,7 @@ namespace Privobex.BuildMaster.Artifacts
         {
             this.BuildId = row.Build_Id;
             this.Name = row.Artifact_Name;
-            this.RelativePath = row.Artifact_Path ?? Path.Combine("A" + row.Application_Id, "R" + row.Release_Number, "B" + row.Build_Id, row.Artifact_Name + ".zip");
+            this.RelativePath = row.Artifact_Path ?? Path.Combine("A" + row.Application_Id, "R" + row.Release_Id, "B" + row.Build_Id, row.Artifact_Name + ".zip");
         }
 
         public int BuildId { get; }

@@ -1,4 +1,4 @@
-// Stand-in for the outside application model (ApplicationCache, ApplicationGroupChain, Privobex.Applications): applications and their groups read from the data store.
+// Stand-in for the outside application model (ApplicationCache, ApplicationGroupChain): applications and their groups read from the data store.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,16 +44,5 @@ namespace Privobex.BuildMaster.Data
 
         /// <summary>True when <paramref name="ancestorGroupId"/> is a parent (at any depth) of <paramref name="applicationGroupId"/>.</summary>
         public bool IsDescendantOfGroup(int ancestorGroupId, int applicationGroupId) => this.GetAncestors(applicationGroupId).Skip(1).Any(g => g.ApplicationGroup_Id == ancestorGroupId);
-    }
-}
-
-namespace Privobex.Applications
-{
-    public sealed class ApplicationNotFoundException : Exception
-    {
-        public ApplicationNotFoundException(int? applicationId)
-            : base(applicationId == null ? "No application was given." : $"Application {applicationId} does not exist.")
-        {
-        }
     }
 }

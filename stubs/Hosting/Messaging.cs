@@ -31,34 +31,18 @@ namespace Privobex.Messaging
         private static readonly Dictionary<int, ServiceMessenger> Servers = new Dictionary<int, ServiceMessenger>();
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
         private readonly Dictionary<string, Handler> handlers = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase);
-        private readonly bool isServer;
         private Listening listening;
-        private Connection client;
 
-        private ServiceMessenger(string endpoint, bool isServer)
+        private ServiceMessenger(string endpoint)
         {
             this.Endpoint = endpoint;
             this.Port = GetPort(endpoint);
-            this.isServer = isServer;
         }
 
         public string Endpoint { get; }
         public int Port { get; }
 
-        /// <summary>Messages the server pushed to this client, in order of arrival.</summary>
-        public List<JObject> Received { get; } = new List<JObject>();
-
-        public static ServiceMessenger CreateServer(string endpoint) => new ServiceMessenger(endpoint, true);
-
-        /// <summary>Connects to the server of the endpoint.</summary>
-        public static ServiceMessenger CreateClient(string endpoint)
-        {
-            var messenger = new ServiceMessenger(endpoint, false);
-            var tcp = new TcpClient(AddressFamily.InterNetwork);
-            tcp.Connect(IPAddress.Loopback, messenger.Port);
-            messenger.client = new Connection(tcp);
-            return messenger;
-        }
+        public static ServiceMessenger CreateServer(string endpoint) => new ServiceMessenger(endpoint);
 
         public static int GetPort(string endpoint)
         {
@@ -87,8 +71,6 @@ namespace Privobex.Messaging
         /// </summary>
         public void Start()
         {
-            if (!this.isServer)
-                throw new InvalidOperationException("Only a server is started.");
             lock (Servers)
             {
                 if (Servers.TryGetValue(this.Port, out var previous) && previous.listening != null)
@@ -121,18 +103,9 @@ namespace Privobex.Messaging
             Logger.Debug($"Control channel {this.Endpoint} listening on the loopback port {this.Port}.");
         }
 
-        /// <summary>
-        /// On a server, sends the message to every connected client; on a client, sends it and waits for the
-        /// reply, throwing if the server reports an error.
-        /// </summary>
+        /// <summary>Sends the message to every connected client.</summary>
         public void SendMessage(ServiceMessageBase message)
         {
-            if (!this.isServer)
-            {
-                this.Request(message);
-                return;
-            }
-
             var line = Envelope(message).ToString(Formatting.None);
             foreach (var connection in this.listening?.Current() ?? new Connection[0])
             {
@@ -147,33 +120,8 @@ namespace Privobex.Messaging
             }
         }
 
-        /// <summary>Client: sends the message and returns the reply's Result (null for messages without a reply).</summary>
-        public JToken Request(ServiceMessageBase message)
-        {
-            if (this.client == null)
-                throw new InvalidOperationException("Only a client sends requests.");
-            lock (this.client)
-            {
-                this.client.WriteLine(Envelope(message).ToString(Formatting.None));
-                while (true)
-                {
-                    var line = this.client.Reader.ReadLine() ?? throw new IOException("The server closed the connection.");
-                    var obj = JObject.Parse(line);
-                    if (obj["Type"] != null)
-                    {
-                        this.Received.Add(obj);
-                        continue;
-                    }
-                    if (obj.Value<bool>("Ok"))
-                        return obj["Result"];
-                    throw new InvalidOperationException(obj.Value<string>("Error"));
-                }
-            }
-        }
-
         public void Dispose()
         {
-            this.client?.Dispose();
             Listening listening;
             lock (Servers)
             {
