@@ -166,6 +166,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 lock (this.currentExecutions)
                     this.currentExecutions.Remove(id);
 
+                ServerPools.ReleaseServers(id);
                 API.Builds.RaiseExecutionCompletedCallbacks(id);
             }
         }

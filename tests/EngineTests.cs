@@ -103,7 +103,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [InlineData("Role", "web", "Cannot use server web1 because it is marked as inactive.")]
         [InlineData("Environment", null, "Cannot use server db1 because it is marked as inactive.")]
         [InlineData("Selected", null, "Server other not found.")]
-        [InlineData("Pool", "Web", "Unable to resolve operation \"Acquire-Server\". A BuildMaster extension may be missing.")]
         [InlineData("Pool", "Web,Db", "When using a Server Pool deployment target, there must be exactly one server role specified.")]
         public async Task Build_WrapsThePlanInTheServerContext(string mode, string roles, string message)
         {
@@ -182,31 +181,112 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             executions.Add(new JObject { ["Execution_Id"] = 7, ["ExecutionMode_Code"] = "M", ["ExecutionRunState_Code"] = "P", ["ExecutionType_Name"] = "Import", ["Execution_Configuration"] = "<Nothing />" });
             tables["EventOccurences"] = new JArray(new JObject { ["EventOccurence_Id"] = 5, ["Application_Id"] = this.appId });
             tables["RetentionPolicies"] = new JArray(new JObject { ["RetentionPolicy_Id"] = 1, ["PurgeType_Code"] = "Build", ["CreatedOn_Date"] = DateTime.UtcNow });
+            tables["Releases"][0]["Pipeline_Name"] = "Main";
             tables["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 1, ["Application_Id"] = this.appId, ["Build_Number"] = "1" });
             tables["BuildPromotions"] = new JArray(new JObject { ["Promotion_Id"] = 1, ["Build_Id"] = 1, ["Pipeline_Name"] = "Main", ["PipelineStage_Name"] = "Integration", ["PromotionStatus_Name"] = "Pending" });
             this.Seed(tables);
             this.WritePipeline(Target("Integration", "Deploy"));
             this.WritePlan("Deploy", "Log-Information \"planned\";");
 
-            var manager = new TaskRunnerManager(new ExecutionDispatcherRunner());
-            var ids = Enumerable.Range(1, 7).ToArray();
-            await WithManagerAsync(manager, async () =>
-            {
-                await ExtensionsManagerReady();
-                await manager.RunOnceAsync("Execution Dispatcher", null);
+            await DispatchAllAsync();
 
-                for (int i = 0; i < 200 && ids.Any(id => RunState(id) != "C"); i++)
-                    await Task.Delay(100);
-            });
-
+            // The stage execution (5) deployed its one target through a build execution of its own (8).
+            var ids = Enumerable.Range(1, 8).ToArray();
             Assert.All(ids, id => Assert.Equal("C", RunState(id)));
             Assert.All(ids, id => Assert.NotEmpty(Entries(id)));
             Assert.Equal(ExecStatus.Normal, Status(1));
             Assert.Contains("heard", Entries(2, Information));
             Assert.Contains("planned", Entries(3, Information));
-            Assert.Contains("Unable to resolve operation \"BuildMaster::Deploy-Target\". A BuildMaster extension may be missing.", Entries(5, Error));
-            Assert.Equal(ExecStatus.Error, Status(5));
+            Assert.Equal(ExecStatus.Normal, Status(5));
+            Assert.Contains("planned", Entries(8, Information));
             Assert.Contains("Execution does not have a target server.", Entries(6, Error));
+        }
+
+        /// <summary>
+        /// Each target of a stage runs as a build execution of the promotion (the Selected one on its server); the
+        /// promotion completes when every target succeeded and fails when one failed.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task PipelineStage_DeploysEachTargetAsABuildExecution(bool fails)
+        {
+            var tables = this.Tables(new JObject { ["Execution_Id"] = 1, ["ExecutionMode_Code"] = "P", ["ExecutionRunState_Code"] = "P", ["Application_Id"] = this.appId, ["Promotion_Id"] = 1 });
+            tables["Releases"][0]["Pipeline_Name"] = "Main";
+            tables["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 1, ["Build_Number"] = "1", ["BuildStatus_Code"] = "Active" });
+            tables["BuildPromotions"] = new JArray(new JObject { ["Promotion_Id"] = 1, ["Build_Id"] = 1, ["PipelineStage_Name"] = "Integration", ["PromotionStatus_Name"] = "Pending" });
+            tables["Servers"] = new JArray(Server(7, "here", active: true));
+            this.Seed(tables);
+            this.WritePipeline(Target("Integration", "Deploy"), Target("testing", "Remote", "Selected", servers: new[] { "here" }));
+            this.WritePlan("Deploy", fails ? "Log-Error \"broken\";" : "Log-Information \"first\";");
+            this.WritePlan("Remote", "Log-Information \"on $ServerId\";");
+
+            await DispatchAllAsync();
+
+            Assert.Equal(fails ? "Failed" : "Completed", (string)DB.Read(() => DB.Rows("BuildPromotions").Single()["PromotionStatus_Name"]));
+            Assert.Equal(fails ? ExecStatus.Error : ExecStatus.Normal, Status(1));
+            Assert.Equal("B:0:1", $"{Execution(2)["ExecutionMode_Code"]}:{Execution(2)["PipelineStageTarget_Index"]}:{Execution(2)["Environment_Id"]}");
+            if (!fails)
+            {
+                Assert.Equal("B:1:2", $"{Execution(3)["ExecutionMode_Code"]}:{Execution(3)["PipelineStageTarget_Index"]}:{Execution(3)["Environment_Id"]}");
+                Assert.Equal(new[] { "on 7" }, Entries(3, Information));
+            }
+        }
+
+        /// <summary>A pool target runs its plan on a server it acquires from the role's servers; the dispatcher frees the server when the execution ends.</summary>
+        [Fact]
+        public async Task Build_PoolTargetRunsOnAnAcquiredServerThatIsFreedAfterwards()
+        {
+            var tables = this.Tables(BuildRow());
+            tables["Servers"] = new JArray(Server(3, "web1", active: true), Server(4, "web2", active: true));
+            tables["ServerRoles"] = new JArray(new JObject { ["ServerRole_Id"] = 1, ["ServerRole_Name"] = "Web" });
+            tables["ServerRoleServers"] = new JArray(new JObject { ["ServerRole_Id"] = 1, ["Server_Id"] = 3 }, new JObject { ["ServerRole_Id"] = 1, ["Server_Id"] = 4 });
+            this.Seed(tables);
+            this.WritePipeline(Target("Integration", "Deploy", "Pool", new[] { "web" }));
+            this.WritePlan("Deploy", "Log-Information \"on $ServerId\";");
+
+            await DispatchAllAsync();
+
+            Assert.Equal(ExecStatus.Normal, Status(1));
+            Assert.Contains("on 3", Entries(1, Information));
+            Assert.Equal(3, await ServerPools.AcquireServerAsync(1, 99, default));
+            ServerPools.ReleaseServers(99);
+        }
+
+        /// <summary>
+        /// A trigger without a plan creates a build of the newest active release with the trigger's variables and
+        /// deploys it to the first stage; without an active release it fails.
+        /// </summary>
+        [Theory]
+        [InlineData("Active")]
+        [InlineData("Deployed")]
+        public async Task BuildTrigger_WithoutAPlanCreatesABuildAndDeploysIt(string releaseStatus)
+        {
+            var tables = this.Tables(new JObject { ["Execution_Id"] = 1, ["ExecutionMode_Code"] = "T", ["ExecutionRunState_Code"] = "P", ["Application_Id"] = this.appId, ["Webhook_Name"] = "hook" });
+            tables["Releases"] = new JArray(
+                new JObject { ["Release_Id"] = 1, ["Application_Id"] = this.appId, ["Release_Number"] = "1.0", ["Release_Sequence"] = 1, ["ReleaseStatus_Code"] = releaseStatus, ["Pipeline_Name"] = "Main" },
+                new JObject { ["Release_Id"] = 2, ["Application_Id"] = this.appId, ["Release_Number"] = "2.0", ["Release_Sequence"] = 2, ["ReleaseStatus_Code"] = releaseStatus, ["Pipeline_Name"] = "Main" });
+            tables["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 2, ["Build_Number"] = "4", ["BuildStatus_Code"] = "Active" });
+            tables["VariableValues"] = new JArray(new JObject { ["Execution_Id"] = 1, ["Variable_Name"] = "CommitHash", ["ValueType_Code"] = "S", ["Variable_Value"] = Encoding.UTF8.GetBytes("abc123") });
+            this.Seed(tables);
+            this.WritePipeline(Target("Integration", "Deploy"));
+            this.WritePlan("Deploy", "Log-Information \"deployed $ReleaseNumber\";");
+
+            await DispatchAllAsync();
+
+            if (releaseStatus != "Active")
+            {
+                Assert.Equal(new[] { "App has no active release." }, Entries(1, Error));
+            }
+            else
+            {
+                Assert.Empty(Entries(1, Error));
+                var build = DB.Read(() => DB.Rows("Builds").Single(b => (int)b["Build_Id"] == 2));
+                Assert.Equal("2:5", $"{build["Release_Id"]}:{build["Build_Number"]}");
+                Assert.Equal("abc123", Encoding.UTF8.GetString((byte[])DB.Read(() => DB.Rows("VariableValues").Single(v => (int?)v["Build_Id"] == 2))["Variable_Value"]));
+                Assert.Equal(new[] { "P", "B" }, new[] { 2, 3 }.Select(id => (string)Execution(id)["ExecutionMode_Code"]));
+                Assert.Equal(new[] { "deployed 2.0" }, Entries(3, Information));
+            }
         }
 
         /// <summary>Runs with the manager as the service's own (what WebUtil wakes runners through), then without one.</summary>
@@ -225,6 +305,21 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         }
 
         private static Task ExtensionsManagerReady() => ExtensionsManager.WaitForInitializationAsync();
+
+        /// <summary>A Server Checker pass (so servers can be used), then the dispatcher, until every execution in the store has completed.</summary>
+        private static async Task DispatchAllAsync()
+        {
+            var manager = new TaskRunnerManager(new ServerCheckerRunner(), new ExecutionDispatcherRunner());
+            await WithManagerAsync(manager, async () =>
+            {
+                await ExtensionsManagerReady();
+                await manager.RunOnceAsync("Server Checker", null);
+                await manager.RunOnceAsync("Execution Dispatcher", null);
+
+                for (int i = 0; i < 300 && DB.Read(() => DB.Rows("Executions").Any(e => (string)e["ExecutionRunState_Code"] != "C")); i++)
+                    await Task.Delay(100);
+            });
+        }
 
         private static class ExecStatus
         {
@@ -253,7 +348,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             ["Executions"] = new JArray(execution)
         };
 
-        private static JObject Server(int id, string name) => new JObject { ["Server_Id"] = id, ["Server_Name"] = name, ["ServerType_Code"] = "S", ["Active_Indicator"] = "N" };
+        private static JObject Server(int id, string name, bool active = false) => new JObject { ["Server_Id"] = id, ["Server_Name"] = name, ["ServerType_Code"] = "S", ["Active_Indicator"] = active ? "Y" : "N" };
 
         private static JObject Target(string environment, string plan, string mode = "None", string[] roles = null, string[] servers = null) => new JObject
         {

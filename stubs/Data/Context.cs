@@ -167,6 +167,19 @@ namespace Privobex.BuildMaster.Data
                 return Write(() => CreateExecution(this, ExecutionMode.RetentionPolicy, new JObject { ["RetentionPolicy_Id"] = retentionPolicyId, ["Simulation_Indicator"] = ((YNIndicator)simulation).ToString() }));
             }
 
+            /// <summary>Queues the build execution of a promotion's target: the plan, in the environment, for the stage target at the index.</summary>
+            public async Task<int> Executions_CreateBuildExecutionAsync(int promotionId, string planName, int? environmentId, int pipelineStageTargetIndex)
+            {
+                return Write(() => CreateExecution(this, ExecutionMode.Build, new JObject
+                {
+                    ["Promotion_Id"] = promotionId,
+                    ["Build_Id"] = ById("BuildPromotions", "Promotion_Id", promotionId)?["Build_Id"],
+                    ["Plan_Name"] = planName,
+                    ["Environment_Id"] = environmentId,
+                    ["PipelineStageTarget_Index"] = pipelineStageTargetIndex
+                }));
+            }
+
             public async Task<int?> Executions_CreateBuildTriggerExecutionAsync(string planName, int? applicationId, int repositoryMonitorId)
             {
                 return Write(() => CreateExecution(this, ExecutionMode.BuildTrigger, new JObject { ["Plan_Name"] = planName, ["Application_Id"] = applicationId, ["RepositoryMonitor_Id"] = repositoryMonitorId }));

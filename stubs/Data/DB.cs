@@ -335,12 +335,12 @@ namespace Privobex.BuildMaster.Data
             });
         }
 
-        /// <summary>The servers of a server pool (ServerGroupServers rows), active ones unless includeInactive.</summary>
+        /// <summary>The servers of a server pool, which is a server role (ServerRoleServers rows), active ones unless includeInactive.</summary>
         public static IEnumerable<Servers> Servers_GetServersInGroup(int serverGroupId, YNIndicator includeInactive)
         {
             return Read(() =>
             {
-                var members = Rows("ServerGroupServers").Where(l => (int?)l["ServerGroup_Id"] == serverGroupId).Select(l => (int?)l["Server_Id"]).ToHashSet();
+                var members = Rows("ServerRoleServers").Where(l => (int?)l["ServerRole_Id"] == serverGroupId).Select(l => (int?)l["Server_Id"]).ToHashSet();
                 return Rows("Servers").Where(s => members.Contains((int?)s["Server_Id"]) && (includeInactive || YN(s, "Active_Indicator"))).As<Servers>();
             });
         }
@@ -366,6 +366,23 @@ namespace Privobex.BuildMaster.Data
         public static int? Executions_CreateManualExecution(string executionTypeName, string configurationXml)
         {
             return Write(() => CreateExecution(null, ExecutionMode.Manual, new JObject { ["ExecutionType_Name"] = executionTypeName, ["Execution_Configuration"] = configurationXml }));
+        }
+
+        /// <summary>Creates an active build of the release, numbered one above its highest build number, with the variables as its own; returns its id.</summary>
+        public static int Builds_CreateBuild(int releaseId, IEnumerable<VariableValues> variables)
+        {
+            return Write(() =>
+            {
+                int number = Rows("Builds").Where(b => (int?)b["Release_Id"] == releaseId).Select(b => int.TryParse((string)b["Build_Number"], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
+                int buildId = Insert(null, "Builds", "Build_Id", new JObject { ["Release_Id"] = releaseId, ["Build_Number"] = number.ToString(CultureInfo.InvariantCulture), ["BuildStatus_Code"] = BuildStatus.Active, ["CreatedOn_Date"] = DateTime.UtcNow });
+                foreach (var variable in variables)
+                {
+                    var row = JObject.FromObject(variable);
+                    row["Build_Id"] = buildId;
+                    Insert(null, "VariableValues", null, row);
+                }
+                return buildId;
+            });
         }
 
         /// <summary>Records a pending promotion of the build to the stage and drops the build's scheduled promotion to it; returns the promotion id.</summary>

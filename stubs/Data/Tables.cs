@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Referenced_Release_Number;
     }
 
-    /// <summary>A variable value of an execution (Execution_Id) or a release (Release_Id).</summary>
+    /// <summary>A variable value of an execution (Execution_Id), a release (Release_Id) or a build (Build_Id).</summary>
     public sealed class VariableValues
     {
         public string Variable_Name;
@@ -120,6 +120,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Execution_Id;
         public string ExecutionMode_Code;
         public string ExecutionRunState_Code;
+        public string ExecutionStatus_Code;
         public DateTime? CanceledOn_Date;
     }
 

@@ -1,9 +1,10 @@
-// Stand-in for the outside extension loader (Privobex.BuildMaster.Extensibility.ExtensionsManager): reports the extension files found under the configured paths.
+// Stand-in for the outside extension loader (Privobex.BuildMaster.Extensibility.ExtensionsManager): reports the extension files found under the configured paths and finds operations by name.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
@@ -42,25 +43,28 @@ namespace Privobex.BuildMaster.Extensibility
         }
 
         /// <summary>
-        /// Returns the operation type that a loaded extension assembly provides for <c>ns::name</c>, or null.
-        /// The namespace must equal the extension name (or be empty), and a type matches when its name is
-        /// the operation name without dashes, with or without the suffix "Operation" (Create-File: CreateFileOperation).
+        /// Returns the operation type for <c>ns::name</c> that the calling program (namespace "BuildMaster" or none) or a
+        /// loaded extension assembly (namespace equal to the extension name, or none) provides, or null; the program's own
+        /// come first. A type matches when its name is the operation name without dashes, with or without the suffix
+        /// "Operation" (Create-File: CreateFileOperation).
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Type TryGetOperation(string ns, string name)
         {
             if (string.IsNullOrEmpty(name))
                 return null;
 
-            var bare = name.Replace("-", string.Empty);
-            foreach (var ext in GetExtensions())
-            {
-                if (ext.Assembly == null || !string.IsNullOrEmpty(ns) && !string.Equals(ns, ext.Name, StringComparison.OrdinalIgnoreCase))
-                    continue;
+            var assemblies = GetExtensions().Where(ext => ext.Assembly != null && (string.IsNullOrEmpty(ns) || string.Equals(ns, ext.Name, StringComparison.OrdinalIgnoreCase))).Select(ext => ext.Assembly);
+            if (string.IsNullOrEmpty(ns) || string.Equals(ns, "BuildMaster", StringComparison.OrdinalIgnoreCase))
+                assemblies = assemblies.Prepend(Assembly.GetCallingAssembly());
 
+            var bare = name.Replace("-", string.Empty);
+            foreach (var assembly in assemblies)
+            {
                 Type[] types;
                 try
                 {
-                    types = ext.Assembly.GetTypes();
+                    types = assembly.GetTypes();
                 }
                 catch (ReflectionTypeLoadException ex)
                 {
