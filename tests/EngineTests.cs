@@ -216,10 +216,13 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             tables["Builds"] = new JArray(new JObject { ["Build_Id"] = 1, ["Release_Id"] = 1, ["Build_Number"] = "1", ["BuildStatus_Code"] = "Active" });
             tables["BuildPromotions"] = new JArray(new JObject { ["Promotion_Id"] = 1, ["Build_Id"] = 1, ["PipelineStage_Name"] = "Integration", ["PromotionStatus_Name"] = "Pending" });
             tables["Servers"] = new JArray(Server(7, "here", active: true));
+            // A deployment variable of the stage execution, a build variable and a release variable.
+            tables["VariableValues"] = new JArray(new[] { ("Execution_Id", "Color", "green"), ("Build_Id", "Commit", "abc"), ("Release_Id", "Channel", "beta") }
+                .Select(v => new JObject { [v.Item1] = 1, ["Variable_Name"] = v.Item2, ["ValueType_Code"] = "S", ["Variable_Value"] = Encoding.UTF8.GetBytes(v.Item3) }));
             this.Seed(tables);
             this.WritePipeline(Target("Integration", "Deploy"), Target("testing", "Remote", "Selected", servers: new[] { "here" }));
             this.WritePlan("Deploy", fails ? "Log-Error \"broken\";" : "Log-Information \"first\";");
-            this.WritePlan("Remote", "Log-Information \"on $ServerId\";");
+            this.WritePlan("Remote", "Log-Information \"on $ServerId color=$Color commit=$Commit channel=$Channel\";");
 
             await DispatchAllAsync();
 
@@ -229,7 +232,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             if (!fails)
             {
                 Assert.Equal("B:1:2", $"{Execution(3)["ExecutionMode_Code"]}:{Execution(3)["PipelineStageTarget_Index"]}:{Execution(3)["Environment_Id"]}");
-                Assert.Equal(new[] { "on 7" }, Entries(3, Information));
+                Assert.Equal(new[] { "on 7 color=green commit=abc channel=beta" }, Entries(3, Information));
             }
         }
 
@@ -270,7 +273,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             tables["VariableValues"] = new JArray(new JObject { ["Execution_Id"] = 1, ["Variable_Name"] = "CommitHash", ["ValueType_Code"] = "S", ["Variable_Value"] = Encoding.UTF8.GetBytes("abc123") });
             this.Seed(tables);
             this.WritePipeline(Target("Integration", "Deploy"));
-            this.WritePlan("Deploy", "Log-Information \"deployed $ReleaseNumber\";");
+            this.WritePlan("Deploy", "Log-Information \"deployed $ReleaseNumber $CommitHash\";");
 
             await DispatchAllAsync();
 
@@ -285,7 +288,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
                 Assert.Equal("2:5", $"{build["Release_Id"]}:{build["Build_Number"]}");
                 Assert.Equal("abc123", Encoding.UTF8.GetString((byte[])DB.Read(() => DB.Rows("VariableValues").Single(v => (int?)v["Build_Id"] == 2))["Variable_Value"]));
                 Assert.Equal(new[] { "P", "B" }, new[] { 2, 3 }.Select(id => (string)Execution(id)["ExecutionMode_Code"]));
-                Assert.Equal(new[] { "deployed 2.0" }, Entries(3, Information));
+                Assert.Equal(new[] { "deployed 2.0 abc123" }, Entries(3, Information));
             }
         }
 

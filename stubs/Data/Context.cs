@@ -167,17 +167,30 @@ namespace Privobex.BuildMaster.Data
                 return Write(() => CreateExecution(this, ExecutionMode.RetentionPolicy, new JObject { ["RetentionPolicy_Id"] = retentionPolicyId, ["Simulation_Indicator"] = ((YNIndicator)simulation).ToString() }));
             }
 
-            /// <summary>Queues the build execution of a promotion's target: the plan, in the environment, for the stage target at the index.</summary>
-            public async Task<int> Executions_CreateBuildExecutionAsync(int promotionId, string planName, int? environmentId, int pipelineStageTargetIndex)
+            /// <summary>
+            /// Queues the build execution of a promotion's target: the plan, in the environment, for the stage target at
+            /// the index, with a copy of the stage execution's deployment variables.
+            /// </summary>
+            public async Task<int> Executions_CreateBuildExecutionAsync(int promotionId, string planName, int? environmentId, int pipelineStageTargetIndex, int stageExecutionId)
             {
-                return Write(() => CreateExecution(this, ExecutionMode.Build, new JObject
+                return Write(() =>
                 {
-                    ["Promotion_Id"] = promotionId,
-                    ["Build_Id"] = ById("BuildPromotions", "Promotion_Id", promotionId)?["Build_Id"],
-                    ["Plan_Name"] = planName,
-                    ["Environment_Id"] = environmentId,
-                    ["PipelineStageTarget_Index"] = pipelineStageTargetIndex
-                }));
+                    int executionId = CreateExecution(this, ExecutionMode.Build, new JObject
+                    {
+                        ["Promotion_Id"] = promotionId,
+                        ["Build_Id"] = ById("BuildPromotions", "Promotion_Id", promotionId)?["Build_Id"],
+                        ["Plan_Name"] = planName,
+                        ["Environment_Id"] = environmentId,
+                        ["PipelineStageTarget_Index"] = pipelineStageTargetIndex
+                    });
+                    foreach (var variable in Rows("VariableValues").Where(v => (int?)v["Execution_Id"] == stageExecutionId))
+                    {
+                        var copy = (JObject)variable.DeepClone();
+                        copy["Execution_Id"] = executionId;
+                        Insert(this, "VariableValues", null, copy);
+                    }
+                    return executionId;
+                });
             }
 
             public async Task<int?> Executions_CreateBuildTriggerExecutionAsync(string planName, int? applicationId, int repositoryMonitorId)

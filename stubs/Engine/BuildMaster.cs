@@ -166,7 +166,8 @@ namespace Privobex.BuildMaster.Variables
         public RuntimeValue GetValue() => this.Value;
 
         /// <summary>
-        /// Looks the name up in the given variables (deployment variables first), then among the context's values when
+        /// Looks the name up in the given variables (deployment variables first), then, with the build scope, among the
+        /// stored variables of the context's build and then of its release, then among the context's values when
         /// asked: ExecutionId, ApplicationId, ApplicationGroupId, EnvironmentId, ServerId, PromotionId and, with the
         /// build scope, ReleaseId, ReleaseNumber, BuildId, BuildNumber and PipelineStageName. Null when not found.
         /// </summary>
@@ -175,6 +176,17 @@ namespace Privobex.BuildMaster.Variables
             var found = (deploymentVariables ?? Enumerable.Empty<BuildMasterVariable>())
                 .Concat(additionalVariables ?? Enumerable.Empty<BuildMasterVariable>())
                 .FirstOrDefault(v => string.Equals(v.Name.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (found == null && includeBuildScope && context != null)
+            {
+                // The build's rows before the release's: the nearest scope wins.
+                found = DB.Read(() => DB.Rows("VariableValues")
+                    .Where(v => (context.BuildId != null && (int?)v["Build_Id"] == context.BuildId) || (context.ReleaseId != null && (int?)v["Release_Id"] == context.ReleaseId))
+                    .OrderBy(v => (int?)v["Build_Id"] == null)
+                    .As<VariableValues>())
+                    .Where(v => string.Equals(v.Variable_Name, name, StringComparison.OrdinalIgnoreCase))
+                    .Select(v => new BuildMasterVariable(v))
+                    .FirstOrDefault();
+            }
             if (found != null || !includeContextValues || context == null)
                 return found;
 

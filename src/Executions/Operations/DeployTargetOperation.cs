@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.Operations
             var db = new DB.Context(false);
             // Names match case-insensitively; a target without an environment has none.
             var environmentId = (await db.Environments_GetEnvironmentsAsync(null)).FirstOrDefault(e => string.Equals(e.Environment_Name, this.Environment, StringComparison.OrdinalIgnoreCase))?.Environment_Id;
-            int executionId = await db.Executions_CreateBuildExecutionAsync(((IBuildMasterContext)context).PromotionId.Value, this.Plan, environmentId, this.Index);
+            int executionId = await db.Executions_CreateBuildExecutionAsync(((IBuildMasterContext)context).PromotionId.Value, this.Plan, environmentId, this.Index, context.ExecutionId);
             this.LogInformation($"Deploying the \"{this.Plan}\" plan to {this.Environment ?? "no environment"} as execution {executionId}...");
             ExecutionDispatcherRunner.Run();
 
