@@ -309,7 +309,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
 
         private static Task ExtensionsManagerReady() => ExtensionsManager.WaitForInitializationAsync();
 
-        /// <summary>A Server Checker pass (so servers can be used), then the dispatcher, until every execution in the store has completed.</summary>
+        /// <summary>A Server Checker pass (so servers can be used), then the dispatcher, until every execution in the store has completed and its subtask ended.</summary>
         private static async Task DispatchAllAsync()
         {
             var manager = new TaskRunnerManager(new ServerCheckerRunner(), new ExecutionDispatcherRunner());
@@ -319,7 +319,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
                 await manager.RunOnceAsync("Server Checker", null);
                 await manager.RunOnceAsync("Execution Dispatcher", null);
 
-                for (int i = 0; i < 300 && DB.Read(() => DB.Rows("Executions").Any(e => (string)e["ExecutionRunState_Code"] != "C")); i++)
+                // An execution's subtask goes on after its row is completed (the promotion, the runners it wakes).
+                for (int i = 0; i < 300 && (DB.Read(() => DB.Rows("Executions").Any(e => (string)e["ExecutionRunState_Code"] != "C")) || manager.GetStatus().Any(s => s.Subtasks.Count > 0)); i++)
                     await Task.Delay(100);
             });
         }

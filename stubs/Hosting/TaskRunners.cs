@@ -187,7 +187,8 @@ namespace Privobex
             var cancellation = CancellationTokenSource.CreateLinkedTokenSource(this.CurrentToken);
             var subtask = new TaskRunnerSubtask<TKey>(this, id, description, logContext, cancellation.Token);
             var entry = new SubtaskEntry { Cancellation = cancellation, Info = subtask };
-            var gate = new TaskCompletionSource<bool>();
+            // Continuations run asynchronously, so the subtask never runs inline in the caller (a pass holding its locks).
+            var gate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (this.subtasks)
             {
                 if (this.subtasks.ContainsKey(id))
