@@ -213,10 +213,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             private string GetString(string key) => this.details.GetValueOrDefault(key) as string;
             /// <summary>
-            /// A detail of any other runtime type, such as a numeric string, gives null rather than
-            /// a converted value.
+            /// Details are stored as text, so a numeric string gives its value; anything else gives
+            /// null.
             /// </summary>
-            private int? GetInt(string key) => this.details.GetValueOrDefault(key) as int?;
+            private int? GetInt(string key) => AH.ParseInt(this.GetString(key));
         }
     }
 }

@@ -323,9 +323,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             private int? GetInt(string key)
             {
-                // The "as int?" cast returns null for a missing key or for a value not stored as a
-                // boxed int, such as a numeric string.
-                return this.details.GetValueOrDefault(key) as int?;
+                // Details are stored as text; a missing key or a value that is not a number gives
+                // null.
+                return AH.ParseInt(this.GetString(key));
             }
         }
 #pragma warning restore CS0618 // Type or member is obsolete

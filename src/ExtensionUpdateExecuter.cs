@@ -52,10 +52,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
                 var data = GetUsageData(Environment.OSVersion.ToString(), IntegratedWebServerConfig.Enabled, extensions);
                 var updates = Gallery.GetAvailableUpdates(true, false, data);
-                // This is set from the product version first, and can then be overwritten by the
-                // extension loop and by the line after it. When every extension is current, the
-                // value set here is replaced with false.
-                BuildMasterConfig.Extensions.ShowReminder = checker.ShouldShowReminder(updates.BuildMasterVersion);
+                // This is set from the product version first, and the extension loop can then
+                // turn it on. When every extension is current, the product's value stands.
+                var showProductReminder = checker.ShouldShowReminder(updates.BuildMasterVersion);
+                BuildMasterConfig.Extensions.ShowReminder = showProductReminder;
 
                 foreach (var ext in installed.Values)
                 {
@@ -69,9 +69,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 }
 
                 Logger.Information("All extensions are up to date.");
-                // Reached only when no extension is outdated, so this clears a reminder even if
-                // the product version check above asked for one.
-                BuildMasterConfig.Extensions.ShowReminder = false;
+                // Reached only when no extension is outdated, so only the product version check
+                // decides the reminder.
+                BuildMasterConfig.Extensions.ShowReminder = showProductReminder;
             }
             catch (Exception ex)
             {

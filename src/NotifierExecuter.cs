@@ -257,13 +257,13 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 return null;
             }
             /// <summary>
-            /// A detail value that is not a boxed int yields null rather than throwing.
+            /// A detail value that is not a number yields null rather than throwing.
             /// </summary>
             private int? GetInt(string key)
             {
                 var detail = this.details.FirstOrDefault(d => d.KeyName == key);
                 if (detail != null && detail.Value != null)
-                    return detail.Value as int?;
+                    return AH.ParseInt(detail.Value.ToString());
 
                 return null;
             }

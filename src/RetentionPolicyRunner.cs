@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
@@ -48,14 +49,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             {
                 foreach (var policy in policies)
                 {
+                    // A policy already running or queued is skipped; the rest of the list goes on.
                     if (this.IsSubtaskRunning(policy.RetentionPolicy_Id))
-                        return;
+                        continue;
 
-                    foreach (var entry in this.queuedPolicies)
-                    {
-                        if (entry.RetentionPolicy_Id == policy.RetentionPolicy_Id)
-                            return;
-                    }
+                    if (this.queuedPolicies.Any(entry => entry.RetentionPolicy_Id == policy.RetentionPolicy_Id))
+                        continue;
 
                     // A policy arriving while another runs waits here and is started by the
                     // finally block of whichever execution completes.

@@ -111,9 +111,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
                     if (week >= 0)
                     {
-                        // Day / 7 puts days 1 to 6 in week 0 and days 7 to 13 in week 1, so with
-                        // "First" the 7th is already outside week 0.
-                        if (now.Date.Day / 7 != week)
+                        // (Day - 1) / 7 puts days 1 to 7 in week 0 and days 8 to 14 in week 1, so
+                        // "First" takes the first seven days of the month.
+                        if ((now.Date.Day - 1) / 7 != week)
                             return false;
                     }
                     else

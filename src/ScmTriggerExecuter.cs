@@ -228,11 +228,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             {
                 Logger.Debug($"Quiet period has elapsed for {build.Schedule_Name} (#{build.Schedule_Id})");
 
-                // An application is never built twice at once. The pending change stays recorded
-                // and no new timer is made until a later change.
+                // An application is never built twice at once. The recorded state is forgotten, so
+                // a later poll sees the change again and builds it.
                 if (DB.Builds_GetExecutionsInProgress(build.Application_Id).Any())
                 {
                     Logger.Debug($"A build for #{build.Schedule_Id} is already executing");
+                    this.scmStates[build.Schedule_Id] = null;
                     return;
                 }
 

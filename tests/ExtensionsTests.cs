@@ -95,21 +95,26 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         [InlineData("EventListenerStages", "PipelineStage_Name", "Production", false)]
         public async Task ListenerFiltersByApplicationGroupAndStage(string filterTable, string column, object value, bool recorded)
         {
-            // The occurrence is in the test's application (id offset 0), whose group 11 is a child of group 10.
+            // The occurrences are in the test's application (id offset 0), whose group 11 is a child of group 10. The
+            // first names its stage; the second names an execution (by id, stored as text) of a promotion to that stage.
             var recordFile = Path.Combine(this.folder, "events.log");
             this.OpenDatabase(new JObject
             {
                 ["ApplicationGroups"] = new JArray(Group(10, null), Group(11, 10), Group(20, null)),
                 ["Applications"] = new JArray(App(this.appId, "Accounts", 11), App(this.appId + 1, "Payroll", 20)),
-                ["EventOccurences"] = new JArray(Occurrence(1, "DeploymentCompleted", this.appId)),
-                ["EventOccurenceDetails"] = new JArray(new JObject { ["EventOccurence_Id"] = 1, ["Detail_Name"] = "PipelineStage_Name", ["Detail_Value"] = "Integration" }),
+                ["BuildPromotions"] = new JArray(new JObject { ["Promotion_Id"] = 4, ["PipelineStage_Name"] = "Integration" }),
+                ["Executions"] = new JArray(new JObject { ["Execution_Id"] = 5, ["ExecutionMode_Code"] = "B", ["Promotion_Id"] = 4 }),
+                ["EventOccurences"] = new JArray(Occurrence(1, "DeploymentCompleted", this.appId), Occurrence(2, "DeploymentCompleted", this.appId)),
+                ["EventOccurenceDetails"] = new JArray(
+                    new JObject { ["EventOccurence_Id"] = 1, ["Detail_Name"] = "PipelineStage_Name", ["Detail_Value"] = "Integration" },
+                    new JObject { ["EventOccurence_Id"] = 2, ["Detail_Name"] = "Execution_Id", ["Detail_Value"] = "5" }),
                 ["EventListeners"] = new JArray(Listener(1, new RecordingEventListener { EventTypes = new[] { "DeploymentCompleted" }, FileName = recordFile })),
                 [filterTable] = new JArray(new JObject { ["EventListener_Id"] = 1, [column] = JToken.FromObject(column == "Application_Id" ? this.appId + (int)value : value) })
             });
 
             await this.RunOnceAsync(new EventListenerRunner(), null);
 
-            Assert.Equal(recorded, File.Exists(recordFile));
+            Assert.Equal(recorded ? new[] { "1", "2" } : new string[0], File.Exists(recordFile) ? File.ReadAllLines(recordFile).Select(l => l.Split('\t')[1]) : new string[0]);
         }
 
         [Theory]
@@ -188,6 +193,28 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
             Assert.Equal(new[] { 1, 4 }, this.Table("Executions").Select(e => (int)e["RetentionPolicy_Id"]));
             Assert.All(this.Table("Executions"), e => Assert.Equal("R", (string)e["ExecutionMode_Code"]));
             Assert.Contains(this.Messages(), m => m.Level == MessageLevel.Error && m.Message.StartsWith("Error executing retention policy (ID=3)"));
+
+            // A pass that finds policy 1 still running (held at its log line) goes on to queue policy 5 behind it.
+            var holder = new HoldingMessenger("recently modified");
+            Logger.AddMessenger(holder);
+            try
+            {
+                this.OpenDatabase(new JObject { ["RetentionPolicies"] = new JArray(Policy(1, "Build", DateTime.UtcNow)) });
+                var runner = new RetentionPolicyRunner();
+                var manager = new TaskRunnerManager(runner);
+                await manager.RunOnceAsync(runner.DisplayName, null);
+                Assert.True(holder.Reached.Wait(TimeSpan.FromSeconds(10)));
+                this.OpenDatabase(new JObject { ["RetentionPolicies"] = new JArray(Policy(1, "Build", DateTime.UtcNow), Policy(5, "Build", old)) });
+                await manager.RunOnceAsync(runner.DisplayName, null);
+                holder.Terminate();
+                for (int i = 0; i < 200 && manager.GetStatus().Any(s => s.Subtasks.Count > 0); i++)
+                    await Task.Delay(50);
+            }
+            finally
+            {
+                holder.Terminate();
+            }
+            Assert.Equal(new[] { 5 }, this.Table("Executions").Select(e => (int)e["RetentionPolicy_Id"]));
         }
 
         [Fact]
@@ -289,6 +316,32 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Tests
         private static JObject Build(int id, int releaseId, string number, string pipeline) => new JObject { ["Build_Id"] = id, ["Release_Id"] = releaseId, ["Build_Number"] = number, ["BuildStatus_Code"] = "Active", ["Pipeline_Name"] = pipeline };
 
         private static JObject Policy(int id, string type, DateTime created) => new JObject { ["RetentionPolicy_Id"] = id, ["PurgeType_Code"] = type, ["Active_Indicator"] = "Y", ["CreatedOn_Date"] = created };
+
+        /// <summary>Holds the first thread that logs a message containing the text, until terminated.</summary>
+        private sealed class HoldingMessenger : IMessenger
+        {
+            private readonly string text;
+            private readonly ManualResetEventSlim released = new ManualResetEventSlim();
+
+            public HoldingMessenger(string text) => this.text = text;
+
+            public ManualResetEventSlim Reached { get; } = new ManualResetEventSlim();
+
+            public void Initialize()
+            {
+            }
+
+            public void Message(IMessage message)
+            {
+                if (!this.Reached.IsSet && message.Message.Contains(this.text))
+                {
+                    this.Reached.Set();
+                    this.released.Wait();
+                }
+            }
+
+            public void Terminate() => this.released.Set();
+        }
 
         private sealed class CapturingMessenger : IMessenger
         {

@@ -99,13 +99,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
                     {
                         LogSink.LogDebug(this, "Deleting " + path + "...");
 
+                        // Read before Delete, while the file is still there.
+                        long length = fi.Length;
                         if (!this.Simulation)
                             fi.Delete();
 
                         // Counted in simulation as well, so a dry run stops at the same point a
-                        // real run would. Length is read after Delete, from the FileInfo's
-                        // already-loaded state.
-                        bytesToDelete -= fi.Length;
+                        // real run would.
+                        bytesToDelete -= length;
                         if (bytesToDelete <= 0)
                         {
                             LogSink.LogDebug(this, "No more artifacts will be deleted because a retention size is set.");
