@@ -163,7 +163,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 // later step depends on the earlier one, so the order cannot change.
                 if (exec.ExecutionMode_Code == ExecutionMode.Build)
                 {
-                    var buildExec = await new DB.Context(forLongRunning: false).Builds_GetPipelineStageTargetExecutionAsync(exec.Execution_Id).ConfigureAwait(false);
+                    using var context = new DB.Context(forLongRunning: false);
+                    var buildExec = await context.Builds_GetPipelineStageTargetExecutionAsync(exec.Execution_Id).ConfigureAwait(false);
 
                     if (buildExec == null)
                         throw new InvalidOperationException($"Execution {exec.Execution_Id} is type {exec.ExecutionMode_Code} but does not have a corresponding build execution.");
@@ -309,7 +310,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 }
                 else if (exec.ExecutionMode_Code == ExecutionMode.BuildTrigger)
                 {
-                    var triggerExec = await new DB.Context(forLongRunning: false).Executions_GetBuildTriggerExecutionAsync(exec.Execution_Id);
+                    using var db = new DB.Context(forLongRunning: false);
+                    var triggerExec = await db.Executions_GetBuildTriggerExecutionAsync(exec.Execution_Id);
                     if (triggerExec == null)
                         throw new InvalidOperationException($"Execution {exec.Execution_Id} is type {exec.ExecutionMode_Code} but does not have a corresponding build trigger execution.");
 
@@ -375,7 +377,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     // that server's context.
                     if (triggerExec.RepositoryMonitor_Id != null)
                     {
-                        var monitors = await new DB.Context(forLongRunning: false).RepositoryMonitors_GetRepositoryMonitorAsync(triggerExec.RepositoryMonitor_Id);
+                        var monitors = await db.RepositoryMonitors_GetRepositoryMonitorAsync(triggerExec.RepositoryMonitor_Id);
                         // A monitor that can no longer be found leaves the script unchanged.
                         var monitor = monitors.RepositoryMonitors_Extended.FirstOrDefault();
 
@@ -387,7 +389,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 }
                 else if (exec.ExecutionMode_Code == ExecutionMode.EventListener)
                 {
-                    var listenerExec = await new DB.Context(forLongRunning: false).Executions_GetEventListenerExecutionAsync(exec.Execution_Id);
+                    using var db = new DB.Context(forLongRunning: false);
+                    var listenerExec = await db.Executions_GetEventListenerExecutionAsync(exec.Execution_Id);
                     if (listenerExec == null)
                         throw new InvalidOperationException($"Execution {exec.Execution_Id} is type {exec.ExecutionMode_Code} but does not have a corresponding event listener execution.");
 

@@ -27,8 +27,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public static async Task<BuildTriggerExecution> CreateAsync(Data.Tables.BuildTriggerExecutions_Extended exec, ScopedStatementBlock block)
         {
-            // The context created here is not disposed in this method.
-            var db = new Context(false);
+            using var db = new Context(false);
             var releaseVariables = await db.Variables_GetDeploymentVariablesAsync(exec.Execution_Id);
             var vars = releaseVariables.Select(v => new Variables.BuildMasterVariable(v)).ToList();
             Data.Tables.Servers server = null;

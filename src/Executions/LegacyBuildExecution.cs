@@ -31,11 +31,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public override ActiveExecutionStatus GetStatus()
         {
-            var status = legacy.GetCurrentPlanStatus();
-            // Before any action has started, only progress is reported.
-            if (status.ActionGroups.Count == 0 || status.ActionGroups[0].CurrentAction == null)
+            var status = this.legacy?.GetCurrentPlanStatus();
+            // Before any action has started, only progress is reported; once execution has
+            // finished and the plan is cleared, nothing is.
+            if (status == null || status.ActionGroups.Count == 0 || status.ActionGroups[0].CurrentAction == null)
             {
-                return new ActiveExecutionStatus(null, status.Progress);
+                return new ActiveExecutionStatus(null, status?.Progress);
             }
 
             if (status.ActionGroups.Count == 1)
@@ -48,13 +49,13 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
             else
             {
                 // With several action groups running at once, each group's current action is shown
-                // as a child status.
+                // as a child status; a group between actions has none.
                 return new ActiveExecutionStatus(
                     new OperationStatus(
                         "Waiting for background actions...",
                         null,
                         null,
-                        status.ActionGroups.Select(g => GetOperationStatus(g.CurrentAction))
+                        status.ActionGroups.Where(g => g.CurrentAction != null).Select(g => GetOperationStatus(g.CurrentAction))
                     ),
                     status.Progress
                 );

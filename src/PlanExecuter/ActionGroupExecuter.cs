@@ -102,7 +102,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 var contextServerResolver = new ScopedServerResolver();
 
                 // Each context becomes one context per member of its group server, ordered by
-                // Server_Id. Only contexts from group servers are added to the list.
+                // Server_Id. A context whose server is not a group runs on that server alone.
                 if (this.ActionGroup.IterateServers)
                 {
                     var servers = new List<ActionGroupContext>();
@@ -121,6 +121,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                         else
                         {
                             this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {group.Server_Name} (ID: {group.Server_Id}).");
+                            servers.Add(context.SetServerId(group.Server_Id));
                         }
                     }
 
@@ -424,10 +425,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                         actionExecuter.Initialize();
 
                         // The running executer is published under the same lock as Cancel. That
-                        // way Cancel either sees it and cancels it, or sets the flag before it
-                        // starts.
+                        // way Cancel either sees it and cancels it, or has set the flag, which is
+                        // checked here before it starts.
                         lock (this.cancelLock)
+                        {
                             this.currentAction = actionExecuter;
+                            if (this.isCanceled)
+                                break;
+                        }
 
                         if (actionExecuter.ExecuteAction(actionInfo.ResumeNextOnFailure_Indicator, actionInfo.LogFailureAsWarning_Indicator))
                         {
@@ -438,8 +443,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                         DB.LegacyExecutions_CompleteAction(executionActionLogId, LegacyExecutionStatus.Failed);
                         continue;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        DB.LegacyExecutions_AppendActionLog(executionActionLogId, 30, ex.ToString());
                         DB.LegacyExecutions_CompleteAction(executionActionLogId, LegacyExecutionStatus.Failed);
                         continue;
                     }

@@ -254,7 +254,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             // When resuming, groups before the failed sequence count as already done and report a
             // no-op success.
             if (this.LastPlanExecution != null && planGroupSequence < this.LastPlanExecution.GroupSequence)
-                return ExecutionResult<ActionExecutionError>.Success(false);
+                return ExecutionResult<ActionExecutionError>.Success(true);
 
             ActionExecutionError lastActionExec = null;
             if (this.LastPlanExecution != null && planGroupSequence == this.LastPlanExecution.GroupSequence)
@@ -280,9 +280,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                     this.currentActionGroups.Add(executer);
                     // A cancelled plan returns a no-op success rather than a failure, so the
                     // calling loop carries on through the remaining sets, each skipping the same
-                    // way.
+                    // way. The executer leaves the list before the using block disposes it.
                     if (this.isCanceled)
-                        return ExecutionResult<ActionExecutionError>.Success(false);
+                    {
+                        this.currentActionGroups.Remove(executer);
+                        return ExecutionResult<ActionExecutionError>.Success(true);
+                    }
                 }
                 try
                 {

@@ -73,11 +73,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             // Fetching the next action also marks it as executing in the database, so every
             // fetched action must end with Executions_CompleteAction or a skip.
             var actionInfo = this.GetNextAction();
-            if (actionInfo != null)
-                this.InitializeServers(actionInfo.Application_Id);
 
             try
             {
+                // Inside the try, so a failure here is logged against the fetched action,
+                // which is then completed.
+                if (actionInfo != null)
+                    this.InitializeServers(actionInfo.Application_Id);
+
                 int? lastPlanActionGroupId = -1;
                 while (actionInfo != null)
                 {

@@ -180,6 +180,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             this.IteratedDeployableId = (int?)element.Attribute("IteratedDeployableId");
             this.IteratedServerId = (int?)element.Attribute("IteratedServerId");
             this.ActionServerId = (int?)element.Attribute("ActionServerId");
+            // Records written without the attribute keep the constructor's default.
+            this.RetainState = (bool?)element.Attribute("RetainState") ?? true;
 
             var nestedPlan = element.Element("DeploymentPlan");
             if (nestedPlan != null)
@@ -199,7 +201,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             var element = new XElement(
                 "Action",
                 new XAttribute("DeploymentPlanActionGroupId", this.DeploymentPlanActionGroupId),
-                new XAttribute("ActionSequence", this.ActionSequence));
+                new XAttribute("ActionSequence", this.ActionSequence),
+                new XAttribute("RetainState", this.RetainState));
 
             // Only ids that have a value are written, so the element reads back with the same
             // nulls.

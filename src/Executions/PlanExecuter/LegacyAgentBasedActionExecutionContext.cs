@@ -33,10 +33,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
         /// </summary>
         public string TargetDirectory => !string.IsNullOrEmpty(this.targetOverride) ? this.context.ResolvePath(this.targetOverride) : PathEx.Combine(this.ApplicationDirectory, "_D" + this.context.DeployableId.GetValueOrDefault().ToString());
         /// <summary>
-        /// Same path as the default target, so without a target override the target and temp
-        /// directories are the same folder.
+        /// Beside the default target, e.g. "_D7_TMP", so clearing it never touches the target.
         /// </summary>
-        public string TempDirectory => PathEx.Combine(this.ApplicationDirectory, "_D" + this.context.DeployableId.GetValueOrDefault().ToString());
+        public string TempDirectory => PathEx.Combine(this.ApplicationDirectory, "_D" + this.context.DeployableId.GetValueOrDefault().ToString() + "_TMP");
         int IAgentBasedActionExecutionContext.ServerId => this.context.ServerId.GetValueOrDefault();
 
         public override void Initialize()

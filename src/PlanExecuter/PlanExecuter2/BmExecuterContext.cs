@@ -82,7 +82,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
         {
             // Names are matched case-insensitively. A duplicate name in the result makes
             // ToDictionary throw.
-            return StoredProcs.Variables_GetVariableValues(this.EnvironmentId, this.ServerId, this.ApplicationGroupId, this.ApplicationId, this.DeployableId, this.ReleaseNumber, this.BuildNumber, this.ExecutionId).Enumerate().ToDictionary(v => v.Variable_Name, v => new BmSystemVariable(v), StringComparer.OrdinalIgnoreCase);
+            return StoredProcs.Variables_GetVariableValues(this.EnvironmentId, this.ServerId, this.ApplicationGroupId, this.ApplicationId, this.DeployableId, this.ReleaseNumber, this.BuildNumber, this.ExecutionId).Enumerate().ToDictionary(v => v.Variable_Name, v => new BmSystemVariable(v, this), StringComparer.OrdinalIgnoreCase);
         }
     }
 }

@@ -18,8 +18,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
         private string currentValue;
         private IGenericBuildMasterContext context;
 
-        public BmSystemVariable(Variable_Values variable)
+        public BmSystemVariable(Variable_Values variable, IGenericBuildMasterContext context)
         {
+            this.context = context;
             // The scope string is interned because many variables share a few scope codes.
             this.scope = string.Intern(variable.Scope_Code);
             this.Name = variable.Variable_Name;
@@ -33,8 +34,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
 
         public RuntimeValue GetValue()
         {
-            // The context field is never set in this class, so GetValue depends on it being
-            // non-null.
+            // The lookup uses the scope ids of the context the variable was found in.
             var v = StoredProcs.Variables_GetVariableValues(
                 this.context.EnvironmentId,
                 this.context.ServerId,

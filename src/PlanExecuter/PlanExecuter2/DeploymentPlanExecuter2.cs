@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
             ).Enumerate().FirstOrDefault(c => string.Equals(c.Variable_Name, variableName, StringComparison.OrdinalIgnoreCase));
 
             if (v != null)
-                return new BmSystemVariable(v);
+                return new BmSystemVariable(v, ctx);
             else
                 return null;
         }
@@ -85,11 +85,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
                 actionContext = new ActionExecutionContext(outerCtx);
             }
 
+            using (actionContext)
             using (var actionHost = new ActionExecutionHost(actionContext, action))
             {
                 actionHost.Initialize();
 
-                // The host is disposed after the run, but the action context is not.
+                // The host and then the action context, with its agent, are disposed after the run.
                 return actionHost.Execute() ? ActionExecutionResult.Success : ActionExecutionResult.Failure;
             }
         }
