@@ -6,7 +6,7 @@ using Privobex.Diagnostics;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication
 {
-    internal static class RubbishExtensions
+    internal static class EnumerableExtensions
     {
         /// <summary>
         /// Returns the source unchanged when the item is null, so callers can append an optional id
