@@ -401,20 +401,18 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         {
             try
             {
-                // Despite its name, this variable holds the built-in Administrators group SID and
-                // not the local system account.
-                var sys = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+                var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 // Translate throws if the user name cannot be resolved, and the catch below
                 // reports that.
-                var config = (SecurityIdentifier)new NTAccount(this.Args("User").Value).Translate(typeof(SecurityIdentifier));
+                var user = (SecurityIdentifier)new NTAccount(this.Args("User").Value).Translate(typeof(SecurityIdentifier));
 
                 // The new DACL replaces the service's whole DACL, so any rights that are not
                 // listed here are removed.
                 var dacl = new DiscretionaryAcl(false, false, 2);
                 // 0xf01ff gives Administrators full control of the service.
-                dacl.AddAccess(AccessControlType.Allow, sys, 0xf01ff, InheritanceFlags.None, PropagationFlags.None);
+                dacl.AddAccess(AccessControlType.Allow, administrators, 0xf01ff, InheritanceFlags.None, PropagationFlags.None);
                 // 0x3c gives the named user a limited set of service rights.
-                dacl.AddAccess(AccessControlType.Allow, config, 0x3c, InheritanceFlags.None, PropagationFlags.None);
+                dacl.AddAccess(AccessControlType.Allow, user, 0x3c, InheritanceFlags.None, PropagationFlags.None);
 
                 Console.WriteLine("Setting ServiceSecurity...");
 
