@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         /// Uses the base class's default config source, not the database one set in
         /// GetConfigSource, so CrashOnDbFailure can still be read when the database is unreachable.
         /// </summary>
-        private static readonly ServiceConfig2 dbBootstrap = new ServiceConfig2();
+        private static readonly AppSettingsServiceConfig dbBootstrap = new AppSettingsServiceConfig();
         /// <summary>
         /// Initializes a new instance of the ServiceConfig class.
         /// </summary>
@@ -93,9 +93,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             set { current.WriteValue("DisableActionExecution", value); }
         }
 
-        private sealed class ServiceConfig2 : Privobex.Configuration.Config
+        private sealed class AppSettingsServiceConfig : Privobex.Configuration.Config
         {
-            public ServiceConfig2()
+            public AppSettingsServiceConfig()
                 : base("Service")
             {
             }
