@@ -150,15 +150,15 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
                 // Reads and completes inside one transaction, so an execution already completed by
                 // its own logic keeps its status and any other gets a null status.
-                using (var context2 = new Context())
+                using (var db = new Context())
                 {
-                    context2.BeginTransaction();
+                    db.BeginTransaction();
                     
-                    var execution = await context2.Executions_GetExecutionAsync(id);
+                    var execution = await db.Executions_GetExecutionAsync(id);
                     if(execution?.ExecutionRunState_Code != ExecutionRunState.Completed)
-                        await context2.Executions_CompleteExecutionAsync(id, null);
+                        await db.Executions_CompleteExecutionAsync(id, null);
 
-                    context2.CommitTransaction();
+                    db.CommitTransaction();
                 }
                 
                 // Removed only after the database row is completed, so a poll in between cannot
