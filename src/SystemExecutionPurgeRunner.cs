@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
         protected override async Task RunAsync(CancellationToken cancellationToken, object arguments)
         {
-            LogSink.LogDebug(this, "Purging executions");
+            this.LogDebug("Purging executions");
             // The number of system executions kept comes from the retention setting; older ones
             // are purged.
             await new Context(false).Executions_PurgeSystemExecutionsAsync(BuildMasterConfig.Retention.KeepLastSystemExecutionCount);
