@@ -218,7 +218,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             return new Lazy<EventListenerVariableContext>(
                 () =>
                 {
-#pragma warning disable CS0618 // Type or member is obsolete
                     var details = DB.Events_GetEventOccurrence(occurrence.EventOccurence_Id);
                     // Detail names are grouped ignoring case, and the first value of each name is
                     // kept. For example, "Build_Number" and "build_number" become one key holding
@@ -284,7 +283,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                     var id = this.ExecutionId;
                     if (id == null)
                         return null;
-#pragma warning disable CS0618 // Type or member is obsolete
                     return DB.Builds_GetPipelineStageTargetExecution(id);
                 });
             }
