@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 {
     [DisplayName("Event Listener Dispatcher")]
     [Description("Monitors BuildMaster events and notifies any configured event listeners when they have occurred.")]
-    internal sealed partial class EventListenerRunner : Privobex.TaskRunnerWithLoupe
+    internal sealed partial class EventListenerRunner : TaskRunnerWithLoupe
     {
         private int lastOccurrenceId;
 
@@ -60,7 +60,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 var activeEventListeners = await new DB.Context(false).EventListeners_GetEventListenersAsync(null);
 
                 var eventInfo = (from v in activeEventListeners.EventListeners
-                    where (bool)v.Active_Indicator
+                    where v.Active_Indicator
                     join s in activeEventListeners.EventListenerStages on v.EventListener_Id equals s.EventListener_Id into stages
                     join a in activeEventListeners.EventListenerApplications on v.EventListener_Id equals a.EventListener_Id
                         into applications
