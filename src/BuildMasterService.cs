@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
         private static readonly Lazy<BuildMasterService> lazyInstance = new Lazy<BuildMasterService>(() => new BuildMasterService());
 
-        private readonly Privobex.TaskRunnerManager timedExecuterManager;
+        private readonly TaskRunnerManager timedExecuterManager;
         private SqlException connectionException;
          private const string DefaultServiceName = "INEDOBMSVC";
 
@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         /// Every runner listed here is started and stopped together by the manager in OnStart and
         /// OnStop.
         /// </summary>
-        private BuildMasterService() => this.timedExecuterManager = new Privobex.TaskRunnerManager(
+        private BuildMasterService() => this.timedExecuterManager = new TaskRunnerManager(
 
             new ServerCheckerRunner(),
             new ExecutionDispatcherRunner(),
