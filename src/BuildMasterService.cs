@@ -129,7 +129,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             // connection probe. The value itself is discarded.
             try
             {
-                var userId = BuildMasterConfig.Web.UserDirectoryId;
+                var userDirectoryId = BuildMasterConfig.Web.UserDirectoryId;
             }
             catch (SqlException ex)
             {
