@@ -152,8 +152,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                                     branch,
                                     state?.SerializeToPersistedObjectXml()
                                 );
-                                return;
-                            };
+                            }
 
                             // State updates, build executions and the last run date commit
                             // together, so a failure partway through rolls everything back. The
@@ -244,7 +243,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                                         );
                                     }
                                 }
-                            };
+                            }
 
                             await db.RepositoryMonitors_SetLastRunDateAsync(monitor.RepositoryMonitor.RepositoryMonitor_Id, DateTime.UtcNow);
 
