@@ -384,7 +384,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             // Each file must match exactly on UTC write time and on size. Any difference at all
             // triggers a full agent update.
-            return !zippedFiles.All(a => a.l.LastWriteTimeUtc == a.a.Time.UtcDateTime && a.l.Length == a.a.Size);
+            return !zippedFiles.All(pair => pair.l.LastWriteTimeUtc == pair.a.Time.UtcDateTime && pair.l.Length == pair.a.Size);
         }
 
         private static ExtensionUpdateInfo GetExtensionsToUpdate(HostedAgentStatus agentInfo)
