@@ -337,7 +337,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             Console.WriteLine("Ensuring user directories exist...");
             // These directory ids are fixed. Id 1 must be the built-in directory because the web
             // configuration below points at id 1.
-            var infoByUserDir = new Dictionary<int, UserDirectory>
+            var userDirsById = new Dictionary<int, UserDirectory>
             {
                 { 1, new BuiltInDirectory() },
                 { 2, new LdapDirectory() },
@@ -346,7 +346,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             var existingUserDirs = DB.UserDirectories_GetDirectories().ToDictionary(i => i.UserDirectory_Id);
 
-            foreach (var kvp in infoByUserDir)
+            foreach (var kvp in userDirsById)
             {
                 // A directory is rewritten only when it is missing or stored with a different
                 // type. A matching entry keeps its existing settings.
