@@ -248,15 +248,15 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
 
             public static int Compare(in LegacyBuildSpecifier a1, in LegacyBuildSpecifier a2)
             {
-                int flag;
+                int result;
 
-                flag = a1.ApplicationId.CompareTo(a2.ApplicationId);
-                if (flag != 0)
-                    return flag;
+                result = a1.ApplicationId.CompareTo(a2.ApplicationId);
+                if (result != 0)
+                    return result;
 
-                flag = string.Compare(a1.ReleaseNumber, a2.ReleaseNumber, StringComparison.OrdinalIgnoreCase);
-                if (flag != 0)
-                    return flag;
+                result = string.Compare(a1.ReleaseNumber, a2.ReleaseNumber, StringComparison.OrdinalIgnoreCase);
+                if (result != 0)
+                    return result;
 
                 return string.Compare(a1.BuildNumber, a2.BuildNumber, StringComparison.OrdinalIgnoreCase);
             }
