@@ -137,7 +137,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
                         Path: f
                     ))
                     .Where(a => a.ArtifactId != null)
-                    .Select(a => (a.ArtifactId.Value, a.Path));
+                    .Select(a => (ArtifactId: a.ArtifactId.Value, a.Path));
 
                 LogSink.LogDebug(this, "Getting all artifact details from database...");
 
@@ -157,11 +157,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    if (!allDbArtifacts.Contains(diskArtifact.Item1))
+                    if (!allDbArtifacts.Contains(diskArtifact.ArtifactId))
                     {
                         // Rechecked one by one so an artifact recorded after the snapshot is not
                         // treated as orphaned.
-                        if (await new Context(false).Artifacts_GetArtifactByBuildIdAsync(diskArtifact.Item1.BuildId, diskArtifact.Item1.Name) != null)
+                        if (await new Context(false).Artifacts_GetArtifactByBuildIdAsync(diskArtifact.ArtifactId.BuildId, diskArtifact.ArtifactId.Name) != null)
                         {
                             LogSink.LogDebug(this, $"Artifact at \"{diskArtifact.Path}\" was added after the purge began; will not delete.");
                         }
