@@ -41,8 +41,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             this.LogDebug($"Checking for event occurrences after #{this.lastOccurrenceId}...");
 
             var context = new DB.Context();
-            var newOccurrenceData = await context.Events_GetEventOccurrencesAsync(afterOccurrenceId: this.lastOccurrenceId);
-            var occurrences = newOccurrenceData;
+            var occurrences = await context.Events_GetEventOccurrencesAsync(afterOccurrenceId: this.lastOccurrenceId);
             if (occurrences.Count == 0)
             {
                 this.LogDebug("No event listeners need to be run.");
