@@ -160,8 +160,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             var doc = XDocument.Parse(provider.Provider_Configuration);
             // The key is the root element name plus its Assembly attribute, so providers of the
             // same type share one queue.
-            var providerId = doc.Elements().First().Name.LocalName + "," + (string)doc.Elements().First().Attribute("Assembly");
-            var queue = this.scmStateQueries.GetOrAdd(providerId, t => new Queue<Task<object>>());
+            var queueName = doc.Elements().First().Name.LocalName + "," + (string)doc.Elements().First().Attribute("Assembly");
+            var queue = this.scmStateQueries.GetOrAdd(queueName, t => new Queue<Task<object>>());
 
             var scmQuery = new Task<object>(() => this.GetScmState(build));
             // When a query finishes, it leaves the queue and the next waiting query is started
