@@ -246,9 +246,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                     var fileOps = ((ProviderBase)provider).Agent.GetService<IFileOperationsExecuter>();
                     var baseDir = fileOps.CombinePath(fileOps.GetBaseWorkingDirectory(), "_SCMTRIG", schedule.Schedule_Id.ToString());
 
-                    var sourceProvider = provider;
                     Logger.Debug($"Getting Latest ({schedule.Schedule_Id}) for path {schedule.SourceControl_Path_Name} to {baseDir}");
-                    sourceProvider.GetLatest(schedule.SourceControl_Path_Name, baseDir);
+                    provider.GetLatest(schedule.SourceControl_Path_Name, baseDir);
 
                     var dir = fileOps.GetDirectoryEntry(new GetDirectoryEntryCommand
                     {
