@@ -39,11 +39,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             public override bool Equals(object obj)
             {
-                var ufi = obj as ScmFileInfo;
-                if (ufi == null)
+                var other = obj as ScmFileInfo;
+                if (other == null)
                     return false;
 
-                var comparison = Util.Files.Comparison.CompareDirectories(this.entry, ufi.entry);
+                var comparison = Util.Files.Comparison.CompareDirectories(this.entry, other.entry);
                 // Two snapshots are equal only when no file differs and neither side has entries
                 // that the other lacks.
                 return !comparison.Different.Any() && !comparison.SourceOnly.Any() && !comparison.TargetOnly.Any();
