@@ -160,8 +160,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             var doc = XDocument.Parse(provider.Provider_Configuration);
             // The key is the root element name plus its Assembly attribute, so providers of the
             // same type share one queue.
-            var providerId = doc.Elements().First().Name.LocalName + "," + (string)doc.Elements().First().Attribute("Assembly");
-            var queue = this.scmStateQueries.GetOrAdd(providerId, t => new Queue<Task<object>>());
+            var queueName = doc.Elements().First().Name.LocalName + "," + (string)doc.Elements().First().Attribute("Assembly");
+            var queue = this.scmStateQueries.GetOrAdd(queueName, t => new Queue<Task<object>>());
 
             var scmQuery = new Task<object>(() => this.GetScmState(build));
             // When a query finishes, it leaves the queue and the next waiting query is started
@@ -246,9 +246,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                     var fileOps = ((ProviderBase)provider).Agent.GetService<IFileOperationsExecuter>();
                     var baseDir = fileOps.CombinePath(fileOps.GetBaseWorkingDirectory(), "_SCMTRIG", schedule.Schedule_Id.ToString());
 
-                    var sourceProvider = provider;
                     Logger.Debug($"Getting Latest ({schedule.Schedule_Id}) for path {schedule.SourceControl_Path_Name} to {baseDir}");
-                    sourceProvider.GetLatest(schedule.SourceControl_Path_Name, baseDir);
+                    provider.GetLatest(schedule.SourceControl_Path_Name, baseDir);
 
                     var dir = fileOps.GetDirectoryEntry(new GetDirectoryEntryCommand
                     {

@@ -137,7 +137,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
                         Path: f
                     ))
                     .Where(a => a.ArtifactId != null)
-                    .Select(a => (a.ArtifactId.Value, a.Path));
+                    .Select(a => (ArtifactId: a.ArtifactId.Value, a.Path));
 
                 LogSink.LogDebug(this, "Getting all artifact details from database...");
 
@@ -157,11 +157,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    if (!allDbArtifacts.Contains(diskArtifact.Item1))
+                    if (!allDbArtifacts.Contains(diskArtifact.ArtifactId))
                     {
                         // Rechecked one by one so an artifact recorded after the snapshot is not
                         // treated as orphaned.
-                        if (await new Context(false).Artifacts_GetArtifactByBuildIdAsync(diskArtifact.Item1.BuildId, diskArtifact.Item1.Name) != null)
+                        if (await new Context(false).Artifacts_GetArtifactByBuildIdAsync(diskArtifact.ArtifactId.BuildId, diskArtifact.ArtifactId.Name) != null)
                         {
                             LogSink.LogDebug(this, $"Artifact at \"{diskArtifact.Path}\" was added after the purge began; will not delete.");
                         }
@@ -248,15 +248,15 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention
 
             public static int Compare(in LegacyBuildSpecifier a1, in LegacyBuildSpecifier a2)
             {
-                int flag;
+                int result;
 
-                flag = a1.ApplicationId.CompareTo(a2.ApplicationId);
-                if (flag != 0)
-                    return flag;
+                result = a1.ApplicationId.CompareTo(a2.ApplicationId);
+                if (result != 0)
+                    return result;
 
-                flag = string.Compare(a1.ReleaseNumber, a2.ReleaseNumber, StringComparison.OrdinalIgnoreCase);
-                if (flag != 0)
-                    return flag;
+                result = string.Compare(a1.ReleaseNumber, a2.ReleaseNumber, StringComparison.OrdinalIgnoreCase);
+                if (result != 0)
+                    return result;
 
                 return string.Compare(a1.BuildNumber, a2.BuildNumber, StringComparison.OrdinalIgnoreCase);
             }
