@@ -137,9 +137,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
 
                 ex = null;
             }
-            catch (Exception ex2)
+            catch (Exception e)
             {
-                ex = ex2;
+                ex = e;
             }
 
             // Only the root executer owns the servers, temp folders and execution log; a nested

@@ -134,9 +134,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
         {
             if (this.nestedVariables != null)
             {
-                var var = this.nestedVariables.GetValueOrDefault(variableName);
-                if (var != null)
-                    return Task.FromResult(var);
+                var variable = this.nestedVariables.GetValueOrDefault(variableName);
+                if (variable != null)
+                    return Task.FromResult(variable);
             }
 
             var simpleContext = new Extensibility.SimpleBuildMasterContext((BuildMasterExecutionContext)context.ExternalContext, this.BuildId, this.ReleaseId, pipelineStageName: this.PipelineStageName);
