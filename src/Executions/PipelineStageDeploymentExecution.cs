@@ -98,7 +98,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                     var release = await db.Releases_GetReleaseSlimByIdAsync(promotion.Release_Id).ConfigureAwait(false);
                     var application = ApplicationCache.GetApplication(promotion.Application_Id.Value);
-                    var context = await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(RaftItemType.Pipeline, (ApplicationId)promotion.Application_Id, promotion.Pipeline_Name)).ConfigureAwait(false);
+                    var context = await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(RaftItemType.Pipeline, promotion.Application_Id, promotion.Pipeline_Name)).ConfigureAwait(false);
                     var pipeline = context.Pipeline;
 
                     var stage = pipeline.TryGetStage(promotion.PipelineStage_Name);

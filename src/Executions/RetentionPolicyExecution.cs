@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         public RetentionPolicyExecution(RetentionPolicyExecutions retentionPolicyExecution, RetentionPolicies_Extended dbPolicy)
         {
             this.policy = RetentionPolicyBase.CreateRetentionPolicy(dbPolicy);
-            this.policy.Simulation = (bool)retentionPolicyExecution.Simulation_Indicator;
+            this.policy.Simulation = retentionPolicyExecution.Simulation_Indicator;
             this.executionId = retentionPolicyExecution.Execution_Id;
 
             this.Description = dbPolicy.GetFriendlyName();

@@ -442,7 +442,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
             // Modules are looked up in the application's raft by the template's full name; a
             // missing item, a compile error or a file without the named template each fail the
             // execution.
-            var result = await RaftItems.GetItemAsync(RaftItemType.Module, (Privobex.BuildMaster.ApplicationId)this.ApplicationId, templateName.FullName, null).ConfigureAwait(false);
+            var result = await RaftItems.GetItemAsync(RaftItemType.Module, this.ApplicationId, templateName.FullName, null).ConfigureAwait(false);
             if (!result.Exists)
                 throw new ExecutionFailureException($"Module \"{templateName}\" not found in raft: {result.Error}");
 

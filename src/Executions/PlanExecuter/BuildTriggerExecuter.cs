@@ -104,7 +104,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
         public override Task<IRuntimeVariable> TryGetGlobalVariableAsync(RuntimeVariableName variableName, IExecuterContext context)
         {
             // Only the execution context is passed; the other scopes are null for a trigger.
-            var extensibilityContext = new SimpleBuildMasterContext((IBuildMasterContext)(BuildMasterExecutionContext)context.ExternalContext, null, null, null, null);
+            var extensibilityContext = new SimpleBuildMasterContext((BuildMasterExecutionContext)context.ExternalContext, null, null, null, null);
 
             return Task.FromResult<IRuntimeVariable>(
                 BuildMasterVariable.GetCascadedVariable(variableName.Name, extensibilityContext, null, this.deploymentVariables, true, true)
