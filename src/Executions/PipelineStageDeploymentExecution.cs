@@ -98,8 +98,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                     var release = await db.Releases_GetReleaseSlimByIdAsync(promotion.Release_Id).ConfigureAwait(false);
                     var application = ApplicationCache.GetApplication(promotion.Application_Id.Value);
-                    var context = await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(RaftItemType.Pipeline, promotion.Application_Id, promotion.Pipeline_Name)).ConfigureAwait(false);
-                    var pipeline = context.Pipeline;
+                    var pipelineResults = await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(RaftItemType.Pipeline, promotion.Application_Id, promotion.Pipeline_Name)).ConfigureAwait(false);
+                    var pipeline = pipelineResults.Pipeline;
 
                     var stage = pipeline.TryGetStage(promotion.PipelineStage_Name);
                     if (stage == null)
