@@ -354,21 +354,21 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                                 return FailedExecution(triggerExec, $"Could not find \"{triggerExec.Plan_Name}\" plan specified in \"{triggerExec.Webhook_Name}\" hook.");
                             }
 
-                            ScriptProcessorOutput s;
+                            ScriptProcessorOutput output;
                             // Compilation on this path is not counted in the metric's compile
                             // duration.
                             using (var stream = sourceFile.Item.OpenRead())
-                                s = Compiler.Compile(stream);
+                                output = Compiler.Compile(stream);
 
-                            if (s.Script == null)
+                            if (output.Script == null)
                             {
                                 if (triggerExec.RepositoryMonitor_Name != null)
-                                    return FailedExecution(triggerExec, $"Error processing plan \"{sourceFile.Name}\" specified in \"{triggerExec.RepositoryMonitor_Name}\" repository monitor.{Environment.NewLine}Reasons:{Environment.NewLine}" + string.Join(Environment.NewLine, s.Errors.Where(e => e.Level >= ScriptErrorLevel.Warning)));
+                                    return FailedExecution(triggerExec, $"Error processing plan \"{sourceFile.Name}\" specified in \"{triggerExec.RepositoryMonitor_Name}\" repository monitor.{Environment.NewLine}Reasons:{Environment.NewLine}" + string.Join(Environment.NewLine, output.Errors.Where(e => e.Level >= ScriptErrorLevel.Warning)));
 
-                                return FailedExecution(triggerExec, $"Error processing plan \"{sourceFile.Name}\" specified in \"{triggerExec.Webhook_Name}\" hook.{Environment.NewLine}Reasons:{Environment.NewLine}" + string.Join(Environment.NewLine, s.Errors.Where(e => e.Level >= ScriptErrorLevel.Warning)));
+                                return FailedExecution(triggerExec, $"Error processing plan \"{sourceFile.Name}\" specified in \"{triggerExec.Webhook_Name}\" hook.{Environment.NewLine}Reasons:{Environment.NewLine}" + string.Join(Environment.NewLine, output.Errors.Where(e => e.Level >= ScriptErrorLevel.Warning)));
                             }
 
-                            script = s.Script;
+                            script = output.Script;
                         }
                     }
 
