@@ -101,11 +101,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                            select new
                            {
                                Id = i,
-                               Order = AH.ParseInt(i.Trim())
+                               ScriptId = AH.ParseInt(i.Trim())
                            }
-                       into a
-                           where a.Order.HasValue
-                           join s in DB.DatabaseChangeScripts_GetChangeScripts(this.exec.Application_Id, null, true) on a.Order.Value equals s.Script_Id
+                       into entry
+                           where entry.ScriptId.HasValue
+                           join s in DB.DatabaseChangeScripts_GetChangeScripts(this.exec.Application_Id, null, true) on entry.ScriptId.Value equals s.Script_Id
                        orderby s.Numeric_Release_Number, s.Script_Name
                        select s;
 
