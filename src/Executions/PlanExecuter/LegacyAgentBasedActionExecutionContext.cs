@@ -40,35 +40,35 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
 
         public override void Initialize()
         {
-            var agent = ((Privobex.Extensibility.Agents.Agent)this.Agent).GetService<IFileOperationsExecuter>();
-            Privobex.Agents.FileOperationsExecuter.CreateDirectory(agent, this.TargetDirectory);
+            var fileOperations = ((Privobex.Extensibility.Agents.Agent)this.Agent).GetService<IFileOperationsExecuter>();
+            Privobex.Agents.FileOperationsExecuter.CreateDirectory(fileOperations, this.TargetDirectory);
             if (string.IsNullOrEmpty(this.targetOverride))
             {
                 // Only the default target is cleared; a directory the action overrides keeps its
                 // contents.
-                Privobex.Agents.FileOperationsExecuter.ClearDirectory(agent, this.TargetDirectory);
+                Privobex.Agents.FileOperationsExecuter.ClearDirectory(fileOperations, this.TargetDirectory);
             }
-            Privobex.Agents.FileOperationsExecuter.CreateDirectory(agent, this.TempDirectory);
-            Privobex.Agents.FileOperationsExecuter.ClearDirectory(agent, this.TempDirectory);
+            Privobex.Agents.FileOperationsExecuter.CreateDirectory(fileOperations, this.TempDirectory);
+            Privobex.Agents.FileOperationsExecuter.ClearDirectory(fileOperations, this.TempDirectory);
         }
         public override void Cleanup()
         {
-            var agent = ((Privobex.Extensibility.Agents.Agent)this.Agent).GetService<IFileOperationsExecuter>();
-            Privobex.Agents.FileOperationsExecuter.ClearDirectory(agent, this.TempDirectory);
+            var fileOperations = ((Privobex.Extensibility.Agents.Agent)this.Agent).GetService<IFileOperationsExecuter>();
+            Privobex.Agents.FileOperationsExecuter.ClearDirectory(fileOperations, this.TempDirectory);
             // Runs only when source or target is not overridden. A non-empty target then replaces
             // the source: the source is deleted, then the target is moved into its place.
             if (string.IsNullOrEmpty(this.sourceOverride) || string.IsNullOrEmpty(this.targetOverride))
             {
-                var rq = agent.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = this.TargetDirectory, Recurse = true, IncludeRootPath = true });
-                if (rq.Entry.Files.Any() || rq.Entry.SubDirectories.Any())
+                var entryResult = fileOperations.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = this.TargetDirectory, Recurse = true, IncludeRootPath = true });
+                if (entryResult.Entry.Files.Any() || entryResult.Entry.SubDirectories.Any())
                 {
                     if (string.IsNullOrEmpty(this.sourceOverride))
                     {
-                        Privobex.Agents.FileOperationsExecuter.DeleteDirectories(agent, new[] { this.SourceDirectory });
+                        Privobex.Agents.FileOperationsExecuter.DeleteDirectories(fileOperations, new[] { this.SourceDirectory });
                     }
                     if (string.IsNullOrEmpty(this.targetOverride))
                     {
-                        Privobex.Agents.FileOperationsExecuter.MoveDirectory(agent, this.TargetDirectory, this.SourceDirectory);
+                        Privobex.Agents.FileOperationsExecuter.MoveDirectory(fileOperations, this.TargetDirectory, this.SourceDirectory);
                     }
                 }
             }
