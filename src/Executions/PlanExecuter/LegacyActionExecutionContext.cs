@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
     {
         protected readonly BuildMasterExecutionContext context;
         private Lazy<Dictionary<string, string>> variables;
-        private Lazy<long> getNumericReleaseNumber;
+        private Lazy<long> numericReleaseNumber;
 
         public LegacyActionExecutionContext(BuildMasterExecutionContext context)
         {
@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
             this.CancellationToken = new LegacyActionCancellationToken(context.CancellationToken);
             this.variables = new Lazy<Dictionary<string, string>>(this.GetVariables);
 #pragma warning disable CS0618 // Type or member is obsolete
-            this.getNumericReleaseNumber = new Lazy<long>(this.GetNumericReleaseNumber);
+            this.numericReleaseNumber = new Lazy<long>(this.GetNumericReleaseNumber);
 #pragma warning restore CS0618 // Type or member is obsolete
         }
 
@@ -44,7 +44,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
         public int PromotionId => this.context.PromotionId.GetValueOrDefault();
         public int ExecutionPlanActionId => 0;
         [Obsolete("Most actions do not use this value.")]
-        public long NumericReleaseNumber => this.getNumericReleaseNumber.Value;
+        public long NumericReleaseNumber => this.numericReleaseNumber.Value;
         public string ReleaseNumber => this.context.ReleaseNumber;
         public int? ServerId => this.context.ServerId;
         public IDictionary<string, string> Variables => this.variables.Value;
@@ -67,14 +67,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
 
         private Dictionary<string, string> GetVariables()
         {
-            var exec = DB.Variables_GetVariableValues(this.EnvironmentId, null, this.ServerId, this.ApplicationGroupId, this.ApplicationId, this.DeployableId, this.ReleaseNumber, this.BuildNumber, this.context.PromotionId, this.ExecutionId);
+            var storedValues = DB.Variables_GetVariableValues(this.EnvironmentId, null, this.ServerId, this.ApplicationGroupId, this.ApplicationId, this.DeployableId, this.ReleaseNumber, this.BuildNumber, this.context.PromotionId, this.ExecutionId);
 
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (var e in exec)
+            foreach (var value in storedValues)
             {
                 // Duplicate names overwrite earlier ones, compared without regard to case.
-                result[e.Variable_Name] = e.Value_Text;
+                result[value.Variable_Name] = value.Value_Text;
             }
 
             if (this.context.ExecuterContext != null)
@@ -96,9 +96,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
         [Obsolete("Most actions do not use this value.")]
         private long GetNumericReleaseNumber()
         {
-            var rq = DB.Releases_GetReleaseSlim(this.ApplicationId, this.ReleaseNumber);
+            var release = DB.Releases_GetReleaseSlim(this.ApplicationId, this.ReleaseNumber);
             // 0 when the release is not found.
-            return rq?.Release_Sequence ?? 0L;
+            return release?.Release_Sequence ?? 0L;
         }
     }
 }
