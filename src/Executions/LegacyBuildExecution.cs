@@ -120,11 +120,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
             base.Dispose(disposing);
         }
 
-        private static OperationStatus GetOperationStatus(ExecutingAction a)
+        private static OperationStatus GetOperationStatus(ExecutingAction executingAction)
         {
             // Deserializes the action's stored configuration to build its description; if the
             // action has no short description, its ToString text is used.
-            var action = (ActionBase)Persistence.DeserializeFromPersistedObjectXml(a.ActionConfiguration);
+            var action = (ActionBase)Persistence.DeserializeFromPersistedObjectXml(executingAction.ActionConfiguration);
             var desc = action.GetActionDescription();
             return new OperationStatus(
                 desc?.ShortDescription?.ToHtml() ?? action.ToString(),
