@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
             {
                 // Only the first matching monitor row is used; a missing row leaves server null.
                 var monitor = (await db.RepositoryMonitors_GetRepositoryMonitorAsync(exec.RepositoryMonitor_Id)).RepositoryMonitors_Extended.FirstOrDefault();
-                if ((monitor?.ExecuteOn_Server_Id) != null)
+                if (monitor?.ExecuteOn_Server_Id != null)
                     server = (await db.Servers_GetServerAsync(monitor.ExecuteOn_Server_Id)).Servers.FirstOrDefault();
             }
 
