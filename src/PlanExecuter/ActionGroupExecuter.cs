@@ -305,9 +305,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
         /// </summary>
         protected override int CreateBuildExecutionActionLogEntry()
         {
-            int? result;
-            result = DB.LegacyExecutions_BeginAction(this.PlanExecuter.BuildExecutionDeploymentPlanId, this.ActionGroup.Sequence, 0, null, 1, null, string.Empty, null);
-            return result.Value;
+            return DB.LegacyExecutions_BeginAction(this.PlanExecuter.BuildExecutionDeploymentPlanId, this.ActionGroup.Sequence, 0, null, 1, null, string.Empty, null).Value;
         }
 
         private ExecutionResult<ActionExecutionError> ExecuteAction(ActionGroupActions_Extended actionInfo, ActionGroupContext context, Servers sourceServer = null, Servers targetServer = null)
