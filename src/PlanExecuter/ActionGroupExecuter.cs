@@ -105,7 +105,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 // Server_Id. A context whose server is not a group runs on that server alone.
                 if (this.ActionGroup.IterateServers)
                 {
-                    var servers = new List<ActionGroupContext>();
+                    var serverContexts = new List<ActionGroupContext>();
 
                     foreach (var context in enumeratedContexts)
                     {
@@ -116,16 +116,16 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                             if (serversInGroup.Count == 0)
                                 this.LogWarning($"Server group {group.Server_Name} (ID: {group.Server_Id}) contains no servers. This action group will not execute for the current deployable.");
 
-                            servers.AddRange(serversInGroup.OrderBy(s => s.Server_Id).Select(s => context.SetServerId(s.Server_Id)));
+                            serverContexts.AddRange(serversInGroup.OrderBy(s => s.Server_Id).Select(s => context.SetServerId(s.Server_Id)));
                         }
                         else
                         {
                             this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {group.Server_Name} (ID: {group.Server_Id}).");
-                            servers.Add(context.SetServerId(group.Server_Id));
+                            serverContexts.Add(context.SetServerId(group.Server_Id));
                         }
                     }
 
-                    enumeratedContexts = servers;
+                    enumeratedContexts = serverContexts;
                 }
 
                 // Resuming depends on ordering. Deployables are sorted by Deployable_Id and group
