@@ -233,10 +233,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             {
                 var ex = aggEx.InnerException;
 
-                var serverRepository = Sd.Environments_GetServer(serverId, 0).Execute().Servers.FirstOrDefault();
+                var server = Sd.Environments_GetServer(serverId, 0).Execute().Servers.FirstOrDefault();
                 string message;
-                if (serverRepository != null)
-                    message = string.Format("Error preparing server {0} (Id {1}): {2}", serverRepository.Server_Name, serverId, ex);
+                if (server != null)
+                    message = string.Format("Error preparing server {0} (Id {1}): {2}", server.Server_Name, serverId, ex);
                 else
                     message = string.Format("Error preparing server (Id {0}): {1}", serverId, ex);
 
@@ -268,10 +268,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             {
                 // First throws if the server row does not exist; like any failure here it is
                 // logged and rethrown so the waiting task faults.
-                var serverRepository = Sd.Environments_GetServer(serverId, 0).Execute().Servers.First();
+                var server = Sd.Environments_GetServer(serverId, 0).Execute().Servers.First();
 
-                if (serverRepository.Active_Indicator == "N")
-                    throw new InvalidOperationException(string.Format("Server '{0}' (ID: {1}) could not be prepared because is not active. Visit the servers page to restore this server to active state.", serverRepository.Server_Name, serverId));
+                if (server.Active_Indicator == "N")
+                    throw new InvalidOperationException(string.Format("Server '{0}' (ID: {1}) could not be prepared because is not active. Visit the servers page to restore this server to active state.", server.Server_Name, serverId));
 
                 // create agent!
                 using (var agent = Util.Agents.CreateAgentFromId(serverId))
