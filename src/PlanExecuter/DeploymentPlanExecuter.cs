@@ -66,9 +66,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                         // Parallel sets never follow OnSuccess or OnFailure targets; any failing
                         // group in the set fails the whole plan.
                         var parallelGroupResults = this.ExecuteParallel(set.ActionGroups, set.Sequence);
-                        var planResult1 = this.GetPlanResult(set.Sequence, parallelGroupResults);
-                        if (!planResult1.Succeeded)
-                            return planResult1;
+                        var planResult = this.GetPlanResult(set.Sequence, parallelGroupResults);
+                        if (!planResult.Succeeded)
+                            return planResult;
                     }
                     else
                     {
