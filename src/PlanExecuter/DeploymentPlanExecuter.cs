@@ -86,20 +86,20 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                                 var onSuccessTargetGroupId = set.ActionGroups[0].OnSuccessDeploymentPlanActionGroupId;
                                 if (onSuccessTargetGroupId != null)
                                 {
-                                    var s = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onSuccessTargetGroupId));
-                                    if (s == null)
+                                    var targetSet = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onSuccessTargetGroupId));
+                                    if (targetSet == null)
                                     {
                                         this.LogError(string.Format("OnSuccess set to invalid target deployment plan action group ID ({0}).", onSuccessTargetGroupId));
                                         return ExecutionResult<PlanExecutionError>.Failure(new PlanExecutionError(this.Plan.Id, set.Sequence, Enumerable.Empty<ActionExecutionError>()));
                                     }
-                                    this.LogDebug(string.Format("OnSuccess set to {0}, jumping to sequence {1}...", onSuccessTargetGroupId, s.Sequence));
+                                    this.LogDebug(string.Format("OnSuccess set to {0}, jumping to sequence {1}...", onSuccessTargetGroupId, targetSet.Sequence));
                                     // Sequence is 1-based and the loop increments i before the
                                     // next pass, so sequence - 2 makes the next iteration run
-                                    // index s.Sequence - 1, the target set itself. Example: target
-                                    // sequence 5 gives i = 3, then 4, which is the fifth set. This
-                                    // relies on SequencedSets being ordered by Sequence with no
+                                    // index targetSet.Sequence - 1, the target set itself. Example:
+                                    // target sequence 5 gives i = 3, then 4, which is the fifth set.
+                                    // This relies on SequencedSets being ordered by Sequence with no
                                     // gaps.
-                                    i = s.Sequence - 2;
+                                    i = targetSet.Sequence - 2;
                                 }
                             }
                         }
@@ -114,17 +114,17 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
 
                             if (onFailureTargetGroupId != null)
                             {
-                                var s = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onFailureTargetGroupId));
-                                if (s == null)
+                                var targetSet = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onFailureTargetGroupId));
+                                if (targetSet == null)
                                 {
                                     this.LogError(string.Format("OnFailure set to invalid target deployment plan action group ID ({0}).", onFailureTargetGroupId));
                                     return ExecutionResult<PlanExecutionError>.Failure(new PlanExecutionError(this.Plan.Id, set.Sequence, Enumerable.Empty<ActionExecutionError>()));
                                 }
-                                this.LogDebug(string.Format("OnFailure set to {0}, jumping to sequence {1}...", onFailureTargetGroupId, s.Sequence));
+                                this.LogDebug(string.Format("OnFailure set to {0}, jumping to sequence {1}...", onFailureTargetGroupId, targetSet.Sequence));
                                 // Same 1-based jump as the success path; the target set runs next.
                                 // A target earlier in the plan makes the loop run those sets
                                 // again.
-                                i = s.Sequence - 2;
+                                i = targetSet.Sequence - 2;
                             }
                         }
                     }
