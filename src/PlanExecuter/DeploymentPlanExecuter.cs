@@ -187,29 +187,29 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             var executingGroups = new List<ExecutingActionGroup>(currentExecutingActions.Count);
             foreach (var actionStatus in currentExecutingActions)
             {
-                var lastActionInGroup =
+                var currentAction =
                     this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions).FirstOrDefault(a => a.Action_Sequence == actionStatus.ActionSequence);
-                if (lastActionInGroup != null)
+                if (currentAction != null)
                 {
                     // The previous action is the last active one before the current action in this
                     // group, falling back to the finished groups.
-                    var lastActionInPreviousGroup =
+                    var previousAction =
                         finishedActionsOtherGroups.Concat(
                             this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions)
                                 .Where(s => s.Action_Sequence < actionStatus.ActionSequence && (bool)s.Active_Indicator)
                         ).LastOrDefault();
                     // The next action is the first active one after the current action in this
                     // group, falling back to the unstarted groups.
-                    var firstActionInNextGroup =
+                    var nextAction =
                         this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions)
                             .Where(s => s.Action_Sequence > actionStatus.ActionSequence && (bool)s.Active_Indicator)
                             .Concat(unstartedActionsOtherGroups)
                             .FirstOrDefault();
 
                     executingGroups.Add(new ExecutingActionGroup(
-                        lastActionInPreviousGroup != null ? new ExecutingAction(lastActionInPreviousGroup.Action_Configuration) : null,
-                        new ExecutingAction(lastActionInGroup.Action_Configuration),
-                        firstActionInNextGroup != null ? new ExecutingAction(firstActionInNextGroup.Action_Configuration) : null
+                        previousAction != null ? new ExecutingAction(previousAction.Action_Configuration) : null,
+                        new ExecutingAction(currentAction.Action_Configuration),
+                        nextAction != null ? new ExecutingAction(nextAction.Action_Configuration) : null
                         ));
                 }
             }
@@ -224,9 +224,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 // sequence, plus, for each running group, its active actions before the current
                 // one. Example: 10 active actions, 3 in earlier groups and 2 already done in the
                 // running group give 5, so 50.
-                int actionStatus = completedActions.Count() + currentExecutingActions.Join(this.Plan.PlanActionGroups, s => s.GroupSequence, g => g.Sequence, (s, g) => g.Actions.Count(a => a.Action_Sequence < s.ActionSequence && (bool)a.Active_Indicator)).Sum();
+                int completedActionCount = completedActions.Count() + currentExecutingActions.Join(this.Plan.PlanActionGroups, s => s.GroupSequence, g => g.Sequence, (s, g) => g.Actions.Count(a => a.Action_Sequence < s.ActionSequence && (bool)a.Active_Indicator)).Sum();
                 // The cast truncates, so the percentage rounds down.
-                completionRatio = (int)((double)actionStatus / allActionsInPlan.Count() * 100);
+                completionRatio = (int)((double)completedActionCount / allActionsInPlan.Count() * 100);
             }
 
             return new Privobex.BuildMaster.Execution.ExecutingDeploymentPlan(executingGroups, completionRatio);
