@@ -300,7 +300,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 }
             }
         }
-        private IEnumerable<ExecutionResult<ActionExecutionError>> ExecuteParallel(IList<Data.Tables.DeploymentPlanActionGroup> parallelGroups, int planGroupSequence)
+        private IEnumerable<ExecutionResult<ActionExecutionError>> ExecuteParallel(IList<DeploymentPlanActionGroup> parallelGroups, int planGroupSequence)
         {
             // A single group runs on the calling thread without starting a task.
             if (parallelGroups.Count == 1)
