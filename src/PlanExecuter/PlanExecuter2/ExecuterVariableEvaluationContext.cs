@@ -39,10 +39,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter.PlanExecu
 
             // Functions are matched by name ignoring case, and a new instance is created for each
             // call.
-            var func = ExtensionsManager.GetComponentsByProperties<VariableFunctionPropertiesAttribute>().FirstOrDefault(f => string.Equals(f.Name, functionName, StringComparison.OrdinalIgnoreCase))?.ComponentType;
-            if (func != null)
+            var functionType = ExtensionsManager.GetComponentsByProperties<VariableFunctionPropertiesAttribute>().FirstOrDefault(f => string.Equals(f.Name, functionName, StringComparison.OrdinalIgnoreCase))?.ComponentType;
+            if (functionType != null)
             {
-                var function = (VariableFunctionBase)Activator.CreateInstance(func);
+                var function = (VariableFunctionBase)Activator.CreateInstance(functionType);
                 var stringArgs = new string[arguments.Count];
                 for (int i = 0; i < stringArgs.Length; i++)
                 {
