@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             this.PlanActionGroups =
                 (from extGroup in info.DeploymentPlanActionGroups_Extended
                  join extActions in info.ActionGroupActions_Extended on extGroup.ActionGroup_Id equals extActions.ActionGroup_Id into groupActions
-                 select new DeploymentPlanActionGroup(extGroup, groupActions.OrderBy(_a => _a.Action_Sequence))).OrderBy(g => g.Sequence).ToList().AsReadOnly();
+                 select new DeploymentPlanActionGroup(extGroup, groupActions.OrderBy(a => a.Action_Sequence))).OrderBy(g => g.Sequence).ToList().AsReadOnly();
             // Stage numbering depends on PlanActionGroups already being sorted by Sequence.
             this.SequencedSets = GetSequencedSets(this.PlanActionGroups).ToList().AsReadOnly();
         }
