@@ -109,19 +109,19 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
 
                     foreach (var context in enumeratedContexts)
                     {
-                        var group = contextServerResolver.ResolveServer(this.ActionGroup.ServerId, this.ActionGroup.ServerVariableName, context);
-                        if (group.ServerType_Code == ServerTypeCodes.Group)
+                        var groupServer = contextServerResolver.ResolveServer(this.ActionGroup.ServerId, this.ActionGroup.ServerVariableName, context);
+                        if (groupServer.ServerType_Code == ServerTypeCodes.Group)
                         {
-                            var serversInGroup = DB.Servers_GetServersInGroup(group.Server_Id, YN.No).ToList();
+                            var serversInGroup = DB.Servers_GetServersInGroup(groupServer.Server_Id, YN.No).ToList();
                             if (serversInGroup.Count == 0)
-                                this.LogWarning($"Server group {group.Server_Name} (ID: {group.Server_Id}) contains no servers. This action group will not execute for the current deployable.");
+                                this.LogWarning($"Server group {groupServer.Server_Name} (ID: {groupServer.Server_Id}) contains no servers. This action group will not execute for the current deployable.");
 
                             serverContexts.AddRange(serversInGroup.OrderBy(s => s.Server_Id).Select(s => context.SetServerId(s.Server_Id)));
                         }
                         else
                         {
-                            this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {group.Server_Name} (ID: {group.Server_Id}).");
-                            serverContexts.Add(context.SetServerId(group.Server_Id));
+                            this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {groupServer.Server_Name} (ID: {groupServer.Server_Id}).");
+                            serverContexts.Add(context.SetServerId(groupServer.Server_Id));
                         }
                     }
 
