@@ -105,27 +105,27 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 // Server_Id. A context whose server is not a group runs on that server alone.
                 if (this.ActionGroup.IterateServers)
                 {
-                    var servers = new List<ActionGroupContext>();
+                    var serverContexts = new List<ActionGroupContext>();
 
                     foreach (var context in enumeratedContexts)
                     {
-                        var group = contextServerResolver.ResolveServer(this.ActionGroup.ServerId, this.ActionGroup.ServerVariableName, context);
-                        if (group.ServerType_Code == ServerTypeCodes.Group)
+                        var groupServer = contextServerResolver.ResolveServer(this.ActionGroup.ServerId, this.ActionGroup.ServerVariableName, context);
+                        if (groupServer.ServerType_Code == ServerTypeCodes.Group)
                         {
-                            var serversInGroup = DB.Servers_GetServersInGroup(group.Server_Id, YN.No).ToList();
+                            var serversInGroup = DB.Servers_GetServersInGroup(groupServer.Server_Id, YN.No).ToList();
                             if (serversInGroup.Count == 0)
-                                this.LogWarning($"Server group {group.Server_Name} (ID: {group.Server_Id}) contains no servers. This action group will not execute for the current deployable.");
+                                this.LogWarning($"Server group {groupServer.Server_Name} (ID: {groupServer.Server_Id}) contains no servers. This action group will not execute for the current deployable.");
 
-                            servers.AddRange(serversInGroup.OrderBy(s => s.Server_Id).Select(s => context.SetServerId(s.Server_Id)));
+                            serverContexts.AddRange(serversInGroup.OrderBy(s => s.Server_Id).Select(s => context.SetServerId(s.Server_Id)));
                         }
                         else
                         {
-                            this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {group.Server_Name} (ID: {group.Server_Id}).");
-                            servers.Add(context.SetServerId(group.Server_Id));
+                            this.LogWarning($"Action group is set to iterate over servers, but the action group server is not a server group. The group will only execute against server {groupServer.Server_Name} (ID: {groupServer.Server_Id}).");
+                            serverContexts.Add(context.SetServerId(groupServer.Server_Id));
                         }
                     }
 
-                    enumeratedContexts = servers;
+                    enumeratedContexts = serverContexts;
                 }
 
                 // Resuming depends on ordering. Deployables are sorted by Deployable_Id and group
@@ -305,9 +305,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
         /// </summary>
         protected override int CreateBuildExecutionActionLogEntry()
         {
-            int? result;
-            result = DB.LegacyExecutions_BeginAction(this.PlanExecuter.BuildExecutionDeploymentPlanId, this.ActionGroup.Sequence, 0, null, 1, null, string.Empty, null);
-            return result.Value;
+            return DB.LegacyExecutions_BeginAction(this.PlanExecuter.BuildExecutionDeploymentPlanId, this.ActionGroup.Sequence, 0, null, 1, null, string.Empty, null).Value;
         }
 
         private ExecutionResult<ActionExecutionError> ExecuteAction(ActionGroupActions_Extended actionInfo, ActionGroupContext context, Servers sourceServer = null, Servers targetServer = null)

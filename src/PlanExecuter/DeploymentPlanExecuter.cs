@@ -66,9 +66,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                         // Parallel sets never follow OnSuccess or OnFailure targets; any failing
                         // group in the set fails the whole plan.
                         var parallelGroupResults = this.ExecuteParallel(set.ActionGroups, set.Sequence);
-                        var planResult1 = this.GetPlanResult(set.Sequence, parallelGroupResults);
-                        if (!planResult1.Succeeded)
-                            return planResult1;
+                        var planResult = this.GetPlanResult(set.Sequence, parallelGroupResults);
+                        if (!planResult.Succeeded)
+                            return planResult;
                     }
                     else
                     {
@@ -86,20 +86,20 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                                 var onSuccessTargetGroupId = set.ActionGroups[0].OnSuccessDeploymentPlanActionGroupId;
                                 if (onSuccessTargetGroupId != null)
                                 {
-                                    var s = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onSuccessTargetGroupId));
-                                    if (s == null)
+                                    var targetSet = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onSuccessTargetGroupId));
+                                    if (targetSet == null)
                                     {
                                         this.LogError(string.Format("OnSuccess set to invalid target deployment plan action group ID ({0}).", onSuccessTargetGroupId));
                                         return ExecutionResult<PlanExecutionError>.Failure(new PlanExecutionError(this.Plan.Id, set.Sequence, Enumerable.Empty<ActionExecutionError>()));
                                     }
-                                    this.LogDebug(string.Format("OnSuccess set to {0}, jumping to sequence {1}...", onSuccessTargetGroupId, s.Sequence));
+                                    this.LogDebug(string.Format("OnSuccess set to {0}, jumping to sequence {1}...", onSuccessTargetGroupId, targetSet.Sequence));
                                     // Sequence is 1-based and the loop increments i before the
                                     // next pass, so sequence - 2 makes the next iteration run
-                                    // index s.Sequence - 1, the target set itself. Example: target
-                                    // sequence 5 gives i = 3, then 4, which is the fifth set. This
-                                    // relies on SequencedSets being ordered by Sequence with no
+                                    // index targetSet.Sequence - 1, the target set itself. Example:
+                                    // target sequence 5 gives i = 3, then 4, which is the fifth set.
+                                    // This relies on SequencedSets being ordered by Sequence with no
                                     // gaps.
-                                    i = s.Sequence - 2;
+                                    i = targetSet.Sequence - 2;
                                 }
                             }
                         }
@@ -114,17 +114,17 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
 
                             if (onFailureTargetGroupId != null)
                             {
-                                var s = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onFailureTargetGroupId));
-                                if (s == null)
+                                var targetSet = this.Plan.SequencedSets.FirstOrDefault(x => x.ActionGroups.Any(g => g.Id == onFailureTargetGroupId));
+                                if (targetSet == null)
                                 {
                                     this.LogError(string.Format("OnFailure set to invalid target deployment plan action group ID ({0}).", onFailureTargetGroupId));
                                     return ExecutionResult<PlanExecutionError>.Failure(new PlanExecutionError(this.Plan.Id, set.Sequence, Enumerable.Empty<ActionExecutionError>()));
                                 }
-                                this.LogDebug(string.Format("OnFailure set to {0}, jumping to sequence {1}...", onFailureTargetGroupId, s.Sequence));
+                                this.LogDebug(string.Format("OnFailure set to {0}, jumping to sequence {1}...", onFailureTargetGroupId, targetSet.Sequence));
                                 // Same 1-based jump as the success path; the target set runs next.
                                 // A target earlier in the plan makes the loop run those sets
                                 // again.
-                                i = s.Sequence - 2;
+                                i = targetSet.Sequence - 2;
                             }
                         }
                     }
@@ -187,29 +187,29 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
             var executingGroups = new List<ExecutingActionGroup>(currentExecutingActions.Count);
             foreach (var actionStatus in currentExecutingActions)
             {
-                var lastActionInGroup =
+                var currentAction =
                     this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions).FirstOrDefault(a => a.Action_Sequence == actionStatus.ActionSequence);
-                if (lastActionInGroup != null)
+                if (currentAction != null)
                 {
                     // The previous action is the last active one before the current action in this
                     // group, falling back to the finished groups.
-                    var lastActionInPreviousGroup =
+                    var previousAction =
                         finishedActionsOtherGroups.Concat(
                             this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions)
                                 .Where(s => s.Action_Sequence < actionStatus.ActionSequence && (bool)s.Active_Indicator)
                         ).LastOrDefault();
                     // The next action is the first active one after the current action in this
                     // group, falling back to the unstarted groups.
-                    var firstActionInNextGroup =
+                    var nextAction =
                         this.Plan.PlanActionGroups.Where(g => g.Sequence == actionStatus.GroupSequence).SelectMany(g => g.Actions)
                             .Where(s => s.Action_Sequence > actionStatus.ActionSequence && (bool)s.Active_Indicator)
                             .Concat(unstartedActionsOtherGroups)
                             .FirstOrDefault();
 
                     executingGroups.Add(new ExecutingActionGroup(
-                        lastActionInPreviousGroup != null ? new ExecutingAction(lastActionInPreviousGroup.Action_Configuration) : null,
-                        new ExecutingAction(lastActionInGroup.Action_Configuration),
-                        firstActionInNextGroup != null ? new ExecutingAction(firstActionInNextGroup.Action_Configuration) : null
+                        previousAction != null ? new ExecutingAction(previousAction.Action_Configuration) : null,
+                        new ExecutingAction(currentAction.Action_Configuration),
+                        nextAction != null ? new ExecutingAction(nextAction.Action_Configuration) : null
                         ));
                 }
             }
@@ -224,9 +224,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 // sequence, plus, for each running group, its active actions before the current
                 // one. Example: 10 active actions, 3 in earlier groups and 2 already done in the
                 // running group give 5, so 50.
-                int actionStatus = completedActions.Count() + currentExecutingActions.Join(this.Plan.PlanActionGroups, s => s.GroupSequence, g => g.Sequence, (s, g) => g.Actions.Count(a => a.Action_Sequence < s.ActionSequence && (bool)a.Active_Indicator)).Sum();
+                int completedActionCount = completedActions.Count() + currentExecutingActions.Join(this.Plan.PlanActionGroups, s => s.GroupSequence, g => g.Sequence, (s, g) => g.Actions.Count(a => a.Action_Sequence < s.ActionSequence && (bool)a.Active_Indicator)).Sum();
                 // The cast truncates, so the percentage rounds down.
-                completionRatio = (int)((double)actionStatus / allActionsInPlan.Count() * 100);
+                completionRatio = (int)((double)completedActionCount / allActionsInPlan.Count() * 100);
             }
 
             return new Privobex.BuildMaster.Execution.ExecutingDeploymentPlan(executingGroups, completionRatio);
@@ -300,7 +300,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.PlanExecuter
                 }
             }
         }
-        private IEnumerable<ExecutionResult<ActionExecutionError>> ExecuteParallel(IList<Data.Tables.DeploymentPlanActionGroup> parallelGroups, int planGroupSequence)
+        private IEnumerable<ExecutionResult<ActionExecutionError>> ExecuteParallel(IList<DeploymentPlanActionGroup> parallelGroups, int planGroupSequence)
         {
             // A single group runs on the calling thread without starting a task.
             if (parallelGroups.Count == 1)
